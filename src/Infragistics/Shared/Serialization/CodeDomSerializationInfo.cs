@@ -1,0 +1,9 @@
+namespace Infragistics.Shared.Serialization
+{
+	/// <summary>
+	/// Named only in the signatures of the fragments here; none of its members is used.
+	/// </summary>
+	public class CodeDomSerializationInfo
+	{
+	}
+}
