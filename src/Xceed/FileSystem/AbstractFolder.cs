@@ -152,7 +152,7 @@ namespace Xceed.FileSystem
       if( relativeName.EndsWith( Path.DirectorySeparatorChar.ToString() ) == true )
         throw new ArgumentException( "The relative name specifies a folder without a file name.", "relativeName" );
 
-      if( AbstractFolder.IsPathRooted( relativeName ) == true )
+      if( this.IsPathRooted( relativeName ) == true )
         throw new ArgumentException( "The relative name cannot be an absolute path.", "relativeName" );
         
       try
@@ -191,7 +191,7 @@ namespace Xceed.FileSystem
       if( relativeName.IndexOfAny( InvalidChars ) != -1 )
         throw new ArgumentException( "The relative name contains invalid characters.", "relativeName" );
 
-      if( AbstractFolder.IsPathRooted( relativeName ) == true )
+      if( this.IsPathRooted( relativeName ) == true )
         throw new ArgumentException( "The relative name cannot be an absolute path.", "relativeName" );
         
       try
@@ -486,7 +486,7 @@ namespace Xceed.FileSystem
 			{
 				// Path.GetDirectoryName can return null (for example for a root-only path), so it
 				// is mapped to a string before its Length is read.
-				subfolder = StringCheck.ReplaceNull( Path.GetDirectoryName( relativeName ) );
+				subfolder = StringHelper.ReplaceNull( Path.GetDirectoryName( relativeName ) );
 			}
 			catch(PathTooLongException ptlex)
 			{
@@ -812,7 +812,7 @@ namespace Xceed.FileSystem
 					fsExcept.Item = this;
 				return fsExcept;
 			}
-			else if(BFException.IsPublicException(except))
+			else if(ExceptionHelper.IsPublicException(except))
 				return except;
 
 			return new FileSystemInternalException(this, except);

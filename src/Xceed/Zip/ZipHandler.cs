@@ -6,7 +6,6 @@ using System.IO;
 using Xceed.Compression;
 using Xceed.FileSystem;
 using Xceed.Utils.Exceptions;
-using Xceed.Utils.Math;
 using Xceed.Utils.Storage;
 using System.Threading;
 
@@ -548,7 +547,7 @@ namespace Xceed.Zip
 
         protected override StorageItemHandler CreateRootItemHandler()
         {
-            return new ZipItemHandler( this, "\\" );
+            return new ZipItemHandler( this, Path.DirectorySeparatorChar.ToString() );
         }
 
         public override void RenameItem( StorageItemHandler itemHandler, string currentFullName, string newFullName )
@@ -1884,7 +1883,7 @@ namespace Xceed.Zip
                 CheckIfDisposed();
 
                 if( value < 0 )
-                    ExceptionHelper.ThrowArgumentOutOfRangeException( "SplitSize", value, "The split size cannot be less than zero." );
+                    ExceptionThrower.ThrowArgumentOutOfRangeException( "SplitSize", value, "The split size cannot be less than zero." );
 
                 m_splitSize = value;
             }

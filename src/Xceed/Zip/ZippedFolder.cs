@@ -426,7 +426,7 @@ namespace Xceed.Zip
         {
           // The trailing separator is removed first, otherwise GetFileName would return an empty
           // string for "\a\b\".
-          result = Strings.df.ReplaceNull( Path.GetFileName( m_fullName.TrimEnd( Path.DirectorySeparatorChar ) ) );
+          result = Xceed.Utils.Strings.StringHelper.ReplaceNull( Path.GetFileName( m_fullName.TrimEnd( Path.DirectorySeparatorChar ) ) );
         }
         catch( Exception originalException )
         {

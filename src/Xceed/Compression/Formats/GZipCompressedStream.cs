@@ -280,7 +280,7 @@ namespace Xceed.Compression.Formats
         m_gzipHeader.LastWriteDateTime = System.DateTime.FromFileTime( fileTime ).ToLocalTime();
 
         if( m_gzipHeader.HasHeaderChecksum == true )
-          headerChecksum = ChecksumStream.CalculateCrc32( header, 0, header.Length, headerChecksum );
+          headerChecksum = Crc32Stream.CalculateCrc32( header, 0, header.Length, headerChecksum );
 
         m_gzipHeader.ExtraHeader = null;
 
@@ -296,10 +296,10 @@ namespace Xceed.Compression.Formats
           if( m_gzipHeader.HasHeaderChecksum == true )
           {
             byte[] extraHeaderLengthArray = BitConverter.GetBytes( extraHeaderLength );
-            headerChecksum = ChecksumStream.CalculateCrc32( extraHeaderLengthArray, 0, extraHeaderLengthArray.Length, headerChecksum );
+            headerChecksum = Crc32Stream.CalculateCrc32( extraHeaderLengthArray, 0, extraHeaderLengthArray.Length, headerChecksum );
 
             if( extraHeaderLength > 0 )
-              headerChecksum = ChecksumStream.CalculateCrc32( m_gzipHeader.ExtraHeader, 0, ( Int32 )extraHeaderLength, headerChecksum );
+              headerChecksum = Crc32Stream.CalculateCrc32( m_gzipHeader.ExtraHeader, 0, ( Int32 )extraHeaderLength, headerChecksum );
           }
         }
 
@@ -326,7 +326,7 @@ namespace Xceed.Compression.Formats
 
             if( m_gzipHeader.HasHeaderChecksum == true )
             {
-              headerChecksum = ChecksumStream.CalculateCrc32( filenameAsDecodedByteArray, 0, filenameAsDecodedByteArray.Length, headerChecksum );
+              headerChecksum = Crc32Stream.CalculateCrc32( filenameAsDecodedByteArray, 0, filenameAsDecodedByteArray.Length, headerChecksum );
             }
 
             // Bytes are decoded with the system ANSI code page, the same one WriteHeader uses.
@@ -354,7 +354,7 @@ namespace Xceed.Compression.Formats
 
             if( m_gzipHeader.HasHeaderChecksum == true )
             {
-              headerChecksum = ChecksumStream.CalculateCrc32( commentAsDecodedByteArray, 0, commentAsDecodedByteArray.Length, headerChecksum );
+              headerChecksum = Crc32Stream.CalculateCrc32( commentAsDecodedByteArray, 0, commentAsDecodedByteArray.Length, headerChecksum );
             }
 
             System.Text.Encoding encoding = System.Text.Encoding.Default;
@@ -392,7 +392,7 @@ namespace Xceed.Compression.Formats
       {
         compressedStream.Transient = true;
         // The CRC32 is computed on the uncompressed bytes; ReadFooter compares it with the footer.
-        return new ChecksumStream( compressedStream, ChecksumType.CRC32 );
+        return new Crc32Stream( compressedStream, ChecksumType2.CRC32 );
       }
     }
 
@@ -456,7 +456,7 @@ namespace Xceed.Compression.Formats
         writer.Write( header );
 
         if( m_gzipHeader.HasHeaderChecksum == true )
-          headerChecksum = ChecksumStream.CalculateCrc32( header, 0, header.Length, headerChecksum );
+          headerChecksum = Crc32Stream.CalculateCrc32( header, 0, header.Length, headerChecksum );
 
         if( containsExtraHeader == true )
         {
@@ -466,8 +466,8 @@ namespace Xceed.Compression.Formats
           if( m_gzipHeader.HasHeaderChecksum == true )
           {
             byte[] extraHeaderLengthArray = BitConverter.GetBytes( extraHeaderLength );
-            headerChecksum = ChecksumStream.CalculateCrc32( extraHeaderLengthArray, 0, extraHeaderLengthArray.Length, headerChecksum );
-            headerChecksum = ChecksumStream.CalculateCrc32( m_gzipHeader.ExtraHeader, 0, ( Int32 )extraHeaderLength, headerChecksum );
+            headerChecksum = Crc32Stream.CalculateCrc32( extraHeaderLengthArray, 0, extraHeaderLengthArray.Length, headerChecksum );
+            headerChecksum = Crc32Stream.CalculateCrc32( m_gzipHeader.ExtraHeader, 0, ( Int32 )extraHeaderLength, headerChecksum );
           }
 
           writer.Write( extraHeaderLength );
@@ -483,7 +483,7 @@ namespace Xceed.Compression.Formats
 
           if( m_gzipHeader.HasHeaderChecksum == true )
           {
-            headerChecksum = ChecksumStream.CalculateCrc32( filenameAsEncodedByteArray, 0, filenameAsEncodedByteArray.Length, headerChecksum );
+            headerChecksum = Crc32Stream.CalculateCrc32( filenameAsEncodedByteArray, 0, filenameAsEncodedByteArray.Length, headerChecksum );
           }
 
           writer.Write( filenameAsEncodedByteArray );
@@ -498,7 +498,7 @@ namespace Xceed.Compression.Formats
 
           if( m_gzipHeader.HasHeaderChecksum == true )
           {
-            headerChecksum = ChecksumStream.CalculateCrc32( commentAsEncodedByteArray, 0, commentAsEncodedByteArray.Length, headerChecksum );
+            headerChecksum = Crc32Stream.CalculateCrc32( commentAsEncodedByteArray, 0, commentAsEncodedByteArray.Length, headerChecksum );
           }
 
           writer.Write( commentAsEncodedByteArray );
@@ -522,7 +522,7 @@ namespace Xceed.Compression.Formats
       CompressedStream compressedStream = new CompressedStream( stream, CompressionMethod.Deflated, ( CompressionLevel )( 128 + ( int )m_level ), m_enforceFormatIntegrity );
       {
         compressedStream.Transient = true;
-        return new ChecksumStream( compressedStream, ChecksumType.CRC32 );
+        return new Crc32Stream( compressedStream, ChecksumType2.CRC32 );
       }
     }
 
@@ -535,7 +535,7 @@ namespace Xceed.Compression.Formats
         this.GetFooter( buffer, 0 );
 
         UInt32 checksum = BitConverter.ToUInt32( buffer, 0 );
-        ChecksumStream checksumStream = this.InnerStream as ChecksumStream;
+        Crc32Stream checksumStream = this.InnerStream as Crc32Stream;
 
         if( ( Int32 )checksum != checksumStream.Checksum )
           throw new IOException( "The calculated checksum differs from the stored checksum." );
@@ -550,7 +550,7 @@ namespace Xceed.Compression.Formats
 
     protected override void WriteFooter( Stream stream )
     {
-      ChecksumStream checksumStream = this.InnerStream as ChecksumStream;
+      Crc32Stream checksumStream = this.InnerStream as Crc32Stream;
 
       // This runs only after the body stream has been closed, so the checksum covers every byte
       // written.

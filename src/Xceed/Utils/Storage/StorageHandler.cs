@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 
 using Xceed.FileSystem;
-using Xceed.Utils.Threading;
 using Xceed.Utils.Streams;
 
 namespace Xceed.Utils.Storage

@@ -1,0 +1,137 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Text;
+using Xceed.FileSystem;
+using Xceed.Zip;
+using Xunit;
+
+namespace JobManager.Update.Tests
+{
+    public class ZipLibraryTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "ziptest-" + Guid.NewGuid());
+        private static readonly DateTime stamp = new DateTime(2024, 5, 17, 13, 45, 30);
+
+        public ZipLibraryTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // The calls that ZipFile_cls.PerformeExtract makes, less its licence key line.
+        private static void Extract(string zip, string target)
+        {
+            DiskFile diskFile = new DiskFile(zip);
+            AbstractFolder zipArchive = new Xceed.Zip.ZipArchive(diskFile);
+            DiskFolder rootFolder = new DiskFolder(target);
+            zipArchive.CopyFilesTo(rootFolder, true, true);
+        }
+
+        // Debian's zip, run in <dir>/in on the files written there.
+        private string RunZip(string options, string file, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(dir, "in", file)));
+            File.WriteAllText(Path.Combine(dir, "in", file), text);
+            File.SetLastWriteTime(Path.Combine(dir, "in", file), stamp);
+            string zip = Path.Combine(dir, Guid.NewGuid() + ".zip");
+            Process zipper = Process.Start(new ProcessStartInfo("zip", "-q -r " + options + " " + zip + " " + file) { WorkingDirectory = Path.Combine(dir, "in"), UseShellExecute = false });
+            zipper.WaitForExit();
+            Assert.Equal(0, zipper.ExitCode);
+            return zip;
+        }
+
+        // Deflated entries with UTF-8 names, made by System.IO.Compression.
+        private string MakeZip(params string[] nameAndText)
+        {
+            string zip = Path.Combine(dir, Guid.NewGuid() + ".zip");
+            using (System.IO.Compression.ZipArchive archive = System.IO.Compression.ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                for (int i = 0; i < nameAndText.Length; i += 2)
+                {
+                    ZipArchiveEntry entry = archive.CreateEntry(nameAndText[i], System.IO.Compression.CompressionLevel.Optimal);
+                    entry.LastWriteTime = stamp;
+                    using (StreamWriter writer = new StreamWriter(entry.Open()))
+                    {
+                        writer.Write(nameAndText[i + 1]);
+                    }
+                }
+            }
+            return zip;
+        }
+
+        [Fact]
+        public void ExtractsNestedDeflatedEntriesWithTheirNamesAndTimes()
+        {
+            string big = new string('a', 20000) + "end";
+            string zip = MakeZip("top.txt", "at the top", "bin/app/Ärger.txt", big, "bin/readme.txt", "hello");
+            string target = Path.Combine(dir, "out");
+
+            Extract(zip, target);
+
+            Assert.Equal("at the top", File.ReadAllText(Path.Combine(target, "top.txt")));
+            Assert.Equal(big, File.ReadAllText(Path.Combine(target, "bin", "app", "Ärger.txt")));
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(target, "bin", "readme.txt")));
+            Assert.Equal(stamp, File.GetLastWriteTime(Path.Combine(target, "bin", "app", "Ärger.txt")));
+        }
+
+        [Fact]
+        public void ADamagedCentralDirectoryIsAnInvalidZipStructure()
+        {
+            string zip = MakeZip("a.txt", "text");
+            byte[] bytes = File.ReadAllBytes(zip);
+            bytes[bytes.Length - 22] = 0;   // the end header's signature
+            File.WriteAllBytes(zip, bytes);
+
+            Assert.ThrowsAny<InvalidZipStructureException>(() => Extract(zip, Path.Combine(dir, "out")));
+        }
+
+        [Fact]
+        public void ADamagedEntryFailsItsCrcAndIsNotCopied()
+        {
+            string zip = RunZip("-0", "a.txt", "some stored text");
+            byte[] bytes = File.ReadAllBytes(zip);
+            int data = Encoding.ASCII.GetString(bytes).IndexOf("some stored text", StringComparison.Ordinal);
+            bytes[data] = (byte)'S';
+            File.WriteAllBytes(zip, bytes);
+            string target = Path.Combine(dir, "out");
+
+            Exception error = Assert.ThrowsAny<FileSystemIOException>(() => Extract(zip, target));
+
+            Assert.Contains("CRC", error.InnerException.Message);
+            Assert.False(File.Exists(Path.Combine(target, "a.txt")));
+        }
+
+        [Fact]
+        public void ANonEmptyLicenceKeyIsRefusedAndNoKeyStillExtracts()
+        {
+            Assert.Throws<LicenseException>(() => Xceed.Zip.Licenser.LicenseKey = "YOUR-XCEED-ZIP-LICENSE-KEY");
+            Assert.Throws<LicenseException>(() => Xceed.FileSystem.Licenser.LicenseKey = "ANY-KEY");
+            Assert.Throws<LicenseException>(() => Xceed.Compression.Licenser.LicenseKey = "ANY-KEY");
+            Assert.Equal("", Xceed.Zip.Licenser.LicenseKey);
+
+            string zip = MakeZip("a.txt", "text");
+            Extract(zip, Path.Combine(dir, "out"));
+
+            Assert.Equal("text", File.ReadAllText(Path.Combine(dir, "out", "a.txt")));
+        }
+
+        [Fact]
+        public void AStoredZip64ArchiveMadeByZipReads()
+        {
+            string zip = RunZip("-0 -fz", "sub/z64.txt", "zip64 text");
+
+            Extract(zip, Path.Combine(dir, "out"));
+
+            string file = Path.Combine(dir, "out", "sub", "z64.txt");
+            Assert.Equal("zip64 text", File.ReadAllText(file));
+            Assert.Equal(stamp, File.GetLastWriteTime(file));
+        }
+    }
+}
