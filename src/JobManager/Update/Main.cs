@@ -47,7 +47,6 @@ namespace JobManager.Update
                     && Directory.Exists(Shared_cls.GetSharedObj().root_DP))
             {
                 ZipFiles_cls zipFiles = new ZipFiles_cls();
-                zipFiles.GetZipFilesFromCommandLineArguments();
                 SetZipFilesToLocalCheckBoxList(zipFiles.GetZipFileListFromApplicationPath());
                 if (JobManager.Update.My.MyProject.Forms.UpdateForm.localCheckedListBox.Items.Count > 0)
                 {
@@ -197,12 +196,12 @@ namespace JobManager.Update
             {
                 foreach (ZipFile_cls zipFile in zipFileList_p)
                 {
-                    if (zipFile.ToString().ToUpper().Equals("92-Update.zip".ToUpper()))
+                    if (zipFile.zipFileName_NE.ToUpper().Equals("92-Update.zip".ToUpper()))
                     {
                         UpdateCheckedListBoxHandler(UpdateType.web, zipFile, false, false);
                         continue;
                     }
-                    else if (zipFile.ToString().ToUpper().Equals("11-Documentation.Custom.zip".ToUpper()) 
+                    else if (zipFile.zipFileName_NE.ToUpper().Equals("11-Documentation.Custom.zip".ToUpper()) 
                         && Directory.Exists(Path.Combine(Shared_cls.GetSharedObj().root_DP, zipFile.folderName)))
                     {
                         continue;

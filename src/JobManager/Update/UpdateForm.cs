@@ -730,6 +730,9 @@ namespace JobManager.Update
 		#region 
 		public void UpdateCheckedListBox(UpdateType checkedListBox_p, object item_p, bool checked_p, bool clearList_p)
 		{
+			if (InvokeOnFormThread(new Main.UpdateCheckedListBox(UpdateCheckedListBox), checkedListBox_p, item_p, checked_p, clearList_p)) {
+				return;
+			}
 			try {
 				if (checkedListBox_p == UpdateType.local) {
 					if (clearList_p) {
@@ -739,7 +742,7 @@ namespace JobManager.Update
 					if (!(item_p == null)) {
 						this.localCheckedListBox.Items.Add(item_p, checked_p);
 					}
-					this.localRadioButton.Refresh();
+					this.localCheckedListBox.Refresh();
 				} else if (checkedListBox_p == UpdateType.web) {
 					if (clearList_p) {
 						this.httpCheckedListBox.Items.Clear();
@@ -905,8 +908,27 @@ namespace JobManager.Update
 		#endregion
 
 		#region 
+		/// <summary>
+		/// The update and download threads report through the methods below. A control may only
+		/// be changed on the form's own thread, so a call from another thread is run there and
+		/// true is returned; on the form's thread it returns false and the caller goes on.
+		/// </summary>
+		private bool InvokeOnFormThread(Delegate method, params object[] args)
+		{
+			if (!this.InvokeRequired) {
+				return false;
+			}
+			this.Invoke(method, args);
+			return true;
+		}
+		#endregion
+
+		#region 
 		public void SetTextToOutputTextbox(string str)
 		{
+			if (InvokeOnFormThread(new Main.UpdateOutputTextBox(SetTextToOutputTextbox), str)) {
+				return;
+			}
             // The newline is added before both writes, so every log entry ends with a line break.
             str = str + Environment.NewLine;
 			// Changing Text raises TextChanged, which scrolls to the end and repaints.
@@ -961,6 +983,9 @@ namespace JobManager.Update
 		#region 
 		public void UpdateProgressbar(object sender, System.Net.DownloadProgressChangedEventArgs e)
 		{
+			if (InvokeOnFormThread(new DownloadThread_cls.DownloadProgressChanged(UpdateProgressbar), sender, e)) {
+				return;
+			}
 			// Value is given as a percentage, so Maximum must be 100 for the bar to fill
 			// correctly.
 			this.ProgressBar.Maximum = 100; //must have!!! calculated return value in value
@@ -981,6 +1006,9 @@ namespace JobManager.Update
 		#region 
 		public void SetValueToProgressBar(int value_p)
 		{
+			if (InvokeOnFormThread(new Main.UpdateProgressBarValue(SetValueToProgressBar), value_p)) {
+				return;
+			}
             this.ProgressBar.Value = value_p;
             this.ProgressBar.Refresh();
 		}
@@ -989,6 +1017,9 @@ namespace JobManager.Update
 		#region 
 		public void SetProgressBarText(string str_p)
 		{
+			if (InvokeOnFormThread(new Main.UpdateProgressBarText(SetProgressBarText), str_p)) {
+				return;
+			}
             this.ProgressBar.Text = str_p;
 		}
 		#endregion
@@ -996,6 +1027,9 @@ namespace JobManager.Update
 		#region 
 		public void SetProgressLabelText(string str_p)
 		{
+			if (InvokeOnFormThread(new Main.UpdateProgressLabel(SetProgressLabelText), str_p)) {
+				return;
+			}
             this.ProgressLabel.Text = str_p;
 		}
 		#endregion
@@ -1003,6 +1037,9 @@ namespace JobManager.Update
 		#region 
 		public void SetOutputTextBoxBackColor(System.Drawing.Color color_p)
 		{
+			if (InvokeOnFormThread(new Main.UpdateOutputTextBoxBackgroundColor(SetOutputTextBoxBackColor), color_p)) {
+				return;
+			}
             this.outputTextBox.BackColor = color_p;
 		}
 		#endregion
@@ -1110,6 +1147,9 @@ namespace JobManager.Update
 		/// </summary>
 		public void SetButtonAfterUpdate()
 		{
+			if (InvokeOnFormThread(new Main.SetButtonAfterUpdate(SetButtonAfterUpdate))) {
+				return;
+			}
 			EnableUpdateButton();
 			DisableCancelButton();
 			this.httpRadioButton.Enabled = true;
@@ -1135,6 +1175,9 @@ namespace JobManager.Update
 		/// </summary>
 		public void SetButtonAfterDownload()
 		{
+			if (InvokeOnFormThread(new Main.SetButtonAfterDownload(SetButtonAfterDownload))) {
+				return;
+			}
 			this.DownloadButton.Enabled = true;
 			this.CancleDownloadButton.Enabled = false;
 			this.localRadioButton.Enabled = true;
@@ -1241,6 +1284,11 @@ namespace JobManager.Update
                 mainObj.UpdateProgressBarValueHandler = SetValueToProgressBar;
                 mainObj.UpdateProgressLabelHandler = SetProgressLabelText;
                 mainObj.UpdateOutputTextBoxBackgroundColorHandler = SetOutputTextBoxBackColor;
+                // The listing reports its errors through the shared object, which has no Main yet
+                // when the program started in web mode.
+                if (Shared_cls.GetSharedObj().threadMainObj == null) {
+                    Shared_cls.GetSharedObj().threadMainObj = mainObj;
+                }
                 mainObj.SetZipFilesToCheckBoxListThreadStart();
             } catch (Exception ex) {
 				ProjectData.SetProjectError(ex);
@@ -1271,7 +1319,7 @@ namespace JobManager.Update
 			foreach (ZipFile_cls item in this.httpCheckedListBox.Items) {
 				// The package named "92-Update.zip" (compared case-insensitively) is always set
 				// unchecked here, whatever the state of the select / deselect box.
-				if ((item.ToString().ToUpper().Equals("92-Update.zip".ToUpper()))) {
+				if ((item.zipFileName_NE.ToUpper().Equals("92-Update.zip".ToUpper()))) {
                     dicList_Checked.Add(i, false);
 				} else {
 					// The box works inverted: while it is checked the items are unchecked, and

@@ -77,7 +77,7 @@ namespace JobManager.Update {
             }
             zipFile_DPNE = path_p;
             Shared_cls.Reset_WaitHandle_DownloadSuccessfully();
-            HttpDownloader http = new HttpDownloader();
+            Http_cls http = new Http_cls();
             Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("From", 11, ".", ": ") + httpAdress);
             http.DownloadZipFromHttpToTempDir(this);
             Shared_cls._WaitHandle_DownloadSuccessfully.WaitOne();

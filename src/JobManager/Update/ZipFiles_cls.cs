@@ -44,6 +44,14 @@ namespace JobManager.Update {
                 ZipFile_cls zipFile = new ZipFile_cls(fileDP_p);
                 zipFileList.Add(zipFile);
             }
+            // The zips named on the command line stay in the list while they exist.
+            ZipFiles_cls commandLineZipFiles = new ZipFiles_cls();
+            commandLineZipFiles.GetZipFilesFromCommandLineArguments();
+            foreach(ZipFile_cls zipFile in commandLineZipFiles.zipFileList) {
+                if(!zipFileList.Exists(listed => listed.zipFile_DPNE.Equals(System.IO.Path.GetFullPath(zipFile.zipFile_DPNE)))) {
+                    zipFileList.Add(zipFile);
+                }
+            }
             return zipFileList;
         }
     }
