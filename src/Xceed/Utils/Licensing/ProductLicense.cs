@@ -58,7 +58,6 @@ namespace Xceed.Utils.Licensing
       {
         m_product = product;
         m_currentVersion = currentVersion;
-        m_oldestVersion = oldestVersion;
       }
 
       public LicensedProduct Product
@@ -73,7 +72,6 @@ namespace Xceed.Utils.Licensing
 
       private LicensedProduct m_product;
       private VersionNumber m_currentVersion;
-      private VersionNumber m_oldestVersion;
     }
 
     #endregion
