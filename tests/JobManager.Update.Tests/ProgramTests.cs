@@ -253,6 +253,8 @@ namespace JobManager.Update.Tests
 
             form.ListFilesButton.PerformClick();
             WaitFor(() => form.outputTextBox.Text.Contains("+++ EXCEPTION +++"));
+            Assert.Equal(Color.Red, form.outputTextBox.BackColor);
+            WaitFor(() => form.outputTextBox.BackColor != Color.Red);
 
             Assert.Empty(form.httpCheckedListBox.Items);
             Assert.True(form.ListFilesButton.Enabled);
