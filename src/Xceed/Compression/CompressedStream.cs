@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using Xceed.Utils.Streams;
 
 namespace Xceed.Compression
 {
@@ -8,16 +9,14 @@ namespace Xceed.Compression
   /// Decompresses the data read from the inner stream. Stored and Deflated data can be read;
   /// compressing and the other methods are not supported yet.
   /// </summary>
-  public class CompressedStream : Stream
+  internal class CompressedStream : PassThroughStream
   {
     #region Constructors
 
     public CompressedStream( Stream inner, CompressionMethod method, CompressionLevel level )
+      : base( inner )
     {
-      if( inner == null )
-        throw new ArgumentNullException( "inner" );
-
-      m_inner = inner;
+      this.Transient = false;
 
       switch( method )
       {
@@ -42,37 +41,26 @@ namespace Xceed.Compression
     }
 
     public CompressedStream( Stream inner, CompressionMethod method, CompressionLevel level, bool enforceFormatIntegrity )
+      : base( inner )
     {
       throw new NotSupportedException( "Formatted compressed streams are not supported yet." );
     }
 
     public CompressedStream( Stream inner, Compressor compressor )
+      : base( inner )
     {
       throw new NotSupportedException( "Compressing is not supported yet." );
     }
 
     public CompressedStream( Stream inner, Decompressor decompressor )
+      : base( inner )
     {
       throw new NotSupportedException( "Decompressing with a decompressor is not supported yet." );
     }
 
     #endregion
 
-    /// <summary>
-    /// True leaves the inner stream open when this one is closed.
-    /// </summary>
-    public bool Transient
-    {
-      get { return m_transient; }
-      set { m_transient = value; }
-    }
-
     #region Stream implementation
-
-    public override bool CanRead
-    {
-      get { return true; }
-    }
 
     public override bool CanSeek
     {
@@ -112,10 +100,6 @@ namespace Xceed.Compression
       throw new NotSupportedException( "Compressing is not supported yet." );
     }
 
-    public override void Flush()
-    {
-    }
-
     public override long Seek( long offset, SeekOrigin origin )
     {
       throw new NotSupportedException();
@@ -128,16 +112,8 @@ namespace Xceed.Compression
 
     protected override void Dispose( bool disposing )
     {
-      if( disposing && m_inner != null )
-      {
-        if( m_reader != m_inner )
-          m_reader.Dispose();
-
-        if( !m_transient )
-          m_inner.Close();
-
-        m_inner = null;
-      }
+      if( disposing && m_reader != this.InnerStream )
+        m_reader.Dispose();
 
       base.Dispose( disposing );
     }
@@ -146,9 +122,7 @@ namespace Xceed.Compression
 
     #region Private fields
 
-    private Stream m_inner;
     private Stream m_reader;
-    private bool m_transient;
 
     #endregion
   }
