@@ -133,5 +133,66 @@ namespace JobManager.Update.Tests
             Assert.Equal("zip64 text", File.ReadAllText(file));
             Assert.Equal(stamp, File.GetLastWriteTime(file));
         }
+
+        // Names without the UTF-8 flag are in code page 437.
+        private static System.IO.Compression.ZipArchive OpenWithDotNet(string zip)
+        {
+            return System.IO.Compression.ZipFile.Open(zip, ZipArchiveMode.Read, Encoding.GetEncoding(437));
+        }
+
+        private static string ReadBack(string zip, string name)
+        {
+            using (System.IO.Compression.ZipArchive archive = OpenWithDotNet(zip))
+            using (StreamReader reader = new StreamReader(archive.GetEntry(name).Open()))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void AFolderCopiedIntoANewZipReadsBack()
+        {
+            string source = Path.Combine(dir, "in");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            File.WriteAllText(Path.Combine(source, "a.txt"), "first file");
+            File.WriteAllText(Path.Combine(source, "sub", "Ärger.txt"), new string('b', 5000));
+            File.SetLastWriteTime(Path.Combine(source, "sub", "Ärger.txt"), stamp);
+            string zip = Path.Combine(dir, "new.zip");
+
+            new DiskFolder(source).CopyFilesTo(new Xceed.Zip.ZipArchive(new DiskFile(zip)), true, true);
+
+            Assert.Equal("first file", ReadBack(zip, "a.txt"));
+            Assert.Equal(new string('b', 5000), ReadBack(zip, "sub/Ärger.txt"));
+            using (System.IO.Compression.ZipArchive archive = OpenWithDotNet(zip))
+            {
+                Assert.Equal(stamp, archive.GetEntry("sub/Ärger.txt").LastWriteTime.DateTime);
+                Assert.True(archive.GetEntry("sub/Ärger.txt").CompressedLength < 5000);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateAddsReplacesDeletesRenamesAndSetsComments()
+        {
+            string zip = MakeZip("keep.txt", "kept", "old.txt", "old text", "gone.txt", "gone", "name.txt", "renamed");
+            Xceed.Zip.ZipArchive archive = new Xceed.Zip.ZipArchive(new DiskFile(zip));
+
+            using (Stream stream = archive.GetFile("added.txt").CreateWrite())
+                stream.Write(Encoding.ASCII.GetBytes("added"), 0, 5);
+            using (Stream stream = archive.GetFile("old.txt").OpenWrite(true))
+                stream.Write(Encoding.ASCII.GetBytes("new text"), 0, 8);
+            archive.GetFile("gone.txt").Delete();
+            archive.GetFile("name.txt").Name = "other.txt";
+            ((ZippedFile)archive.GetFile("keep.txt")).Comment = "file comment";
+            archive.Comment = "zip comment";
+
+            Xceed.Zip.ZipArchive reread = new Xceed.Zip.ZipArchive(new DiskFile(zip));
+            Assert.Equal("zip comment", reread.Comment);
+            Assert.Equal("file comment", ((ZippedFile)reread.GetFile("keep.txt")).Comment);
+            Assert.False(reread.GetFile("gone.txt").Exists);
+            Assert.Equal("kept", ReadBack(zip, "keep.txt"));
+            Assert.Equal("new text", ReadBack(zip, "old.txt"));
+            Assert.Equal("added", ReadBack(zip, "added.txt"));
+            Assert.Equal("renamed", ReadBack(zip, "other.txt"));
+        }
     }
 }

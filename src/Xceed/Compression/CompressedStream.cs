@@ -6,8 +6,8 @@ using Xceed.Utils.Streams;
 namespace Xceed.Compression
 {
   /// <summary>
-  /// Decompresses the data read from the inner stream. Stored and Deflated data can be read;
-  /// compressing and the other methods are not supported yet.
+  /// Compresses the data written to a writable inner stream, and decompresses the data read
+  /// from any other. Stored and Deflated are supported; the other methods are not yet.
   /// </summary>
   internal class CompressedStream : PassThroughStream
   {
@@ -17,15 +17,18 @@ namespace Xceed.Compression
       : base( inner )
     {
       this.Transient = false;
+      m_writing = inner.CanWrite;
 
       switch( method )
       {
         case CompressionMethod.Stored:
-          m_reader = inner;
+          m_engine = inner;
           break;
 
         case CompressionMethod.Deflated:
-          m_reader = new DeflateStream( inner, CompressionMode.Decompress, true );
+          m_engine = m_writing
+            ? new DeflateStream( inner, CompressedStream.ToDeflateLevel( level ), true )
+            : new DeflateStream( inner, CompressionMode.Decompress, true );
           break;
 
         case CompressionMethod.Deflated64:
@@ -67,9 +70,14 @@ namespace Xceed.Compression
       get { return false; }
     }
 
+    public override bool CanRead
+    {
+      get { return !m_writing; }
+    }
+
     public override bool CanWrite
     {
-      get { return false; }
+      get { return m_writing; }
     }
 
     public override long Length
@@ -87,7 +95,7 @@ namespace Xceed.Compression
     {
       try
       {
-        return m_reader.Read( buffer, offset, count );
+        return m_engine.Read( buffer, offset, count );
       }
       catch( InvalidDataException e )
       {
@@ -97,7 +105,12 @@ namespace Xceed.Compression
 
     public override void Write( byte[] buffer, int offset, int count )
     {
-      throw new NotSupportedException( "Compressing is not supported yet." );
+      m_engine.Write( buffer, offset, count );
+    }
+
+    public override void Flush()
+    {
+      m_engine.Flush();
     }
 
     public override long Seek( long offset, SeekOrigin origin )
@@ -112,17 +125,37 @@ namespace Xceed.Compression
 
     protected override void Dispose( bool disposing )
     {
-      if( disposing && m_reader != this.InnerStream )
-        m_reader.Dispose();
+      if( disposing && m_engine != this.InnerStream )
+        m_engine.Dispose();
 
       base.Dispose( disposing );
     }
 
     #endregion
 
+    /// <summary>
+    /// None stores the data in deflate blocks, Lowest compresses fastest, Normal and Highest
+    /// compress best.
+    /// </summary>
+    private static System.IO.Compression.CompressionLevel ToDeflateLevel( CompressionLevel level )
+    {
+      switch( level )
+      {
+        case CompressionLevel.None:
+          return System.IO.Compression.CompressionLevel.NoCompression;
+
+        case CompressionLevel.Lowest:
+          return System.IO.Compression.CompressionLevel.Fastest;
+
+        default:
+          return System.IO.Compression.CompressionLevel.Optimal;
+      }
+    }
+
     #region Private fields
 
-    private Stream m_reader;
+    private Stream m_engine;
+    private bool m_writing;
 
     #endregion
   }

@@ -39,7 +39,9 @@ namespace Xceed.FileSystem
       {
         string newFullName = Path.Combine( Path.GetDirectoryName( m_fullName ), value );
 
-        File.Move( m_fullName, newFullName );
+        // A file that does not exist only takes the new name.
+        if( File.Exists( m_fullName ) )
+          File.Move( m_fullName, newFullName );
         m_fullName = newFullName;
       }
     }
@@ -119,11 +121,11 @@ namespace Xceed.FileSystem
     }
 
     /// <summary>
-    /// With overwrite the file is emptied first; without it an existing file is refused.
+    /// With overwrite the file is emptied first; without it its content is kept.
     /// </summary>
     protected override Stream DoOpenWrite( FileSystemEventsSession session, bool overwrite, FileShare share )
     {
-      return new FileStream( m_fullName, overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.Write, share );
+      return new FileStream( m_fullName, overwrite ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write, share );
     }
 
     #endregion

@@ -46,7 +46,9 @@ namespace Xceed.FileSystem
       {
         string newFullName = Path.Combine( Path.GetDirectoryName( m_fullName ), value );
 
-        Directory.Move( m_fullName, newFullName );
+        // A folder that does not exist only takes the new name.
+        if( Directory.Exists( m_fullName ) )
+          Directory.Move( m_fullName, newFullName );
         m_fullName = newFullName;
       }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Xceed.Utils.Streams;
 
 namespace Xceed.Zip
 {
@@ -23,9 +24,22 @@ namespace Xceed.Zip
       m_zipComment = string.Empty;
     }
 
+    /// <summary>
+    /// A copy to write with: whether Zip64 records are needed is worked out again from the
+    /// values written.
+    /// </summary>
     public EndHeader( EndHeader template )
     {
-      throw new NotSupportedException( "Writing zip files is not supported yet." );
+      m_diskNumber = template.m_diskNumber;
+      m_centralDiskNumber = template.m_centralDiskNumber;
+      m_centralHeadersCurrentDisk = template.m_centralHeadersCurrentDisk;
+      m_centralHeadersTotal = template.m_centralHeadersTotal;
+      m_centralDirectorySize = template.m_centralDirectorySize;
+      m_centralDirectoryOffset = template.m_centralDirectoryOffset;
+      m_zip64EndHeaderDiskNumber = template.m_zip64EndHeaderDiskNumber;
+      m_zip64EndHeaderOffset = template.m_zip64EndHeaderOffset;
+      m_offset = template.m_offset;
+      m_zipComment = template.m_zipComment;
     }
 
     public EndHeader( BinaryReader reader )
@@ -74,14 +88,63 @@ namespace Xceed.Zip
 
     #region Writing
 
+    /// <summary>
+    /// The end record; each value too large for its field is written at its largest value, and
+    /// the Zip64 records hold it.
+    /// </summary>
     public void WriteToStream( Stream stream )
     {
-      throw new NotSupportedException( "Writing zip files is not supported yet." );
+      byte[] comment = Xceed.Utils.Strings.Encoding.OEMEncoding.GetBytes( m_zipComment );
+      BinaryWriter writer = new BinaryWriter( new MemoryStream() );
+
+      writer.Write( ZipEndHeaders.EndHeaderSignature );
+      writer.Write( ItemHeader.SafeUInt16( m_diskNumber ) );
+      writer.Write( ItemHeader.SafeUInt16( m_centralDiskNumber ) );
+      writer.Write( ItemHeader.SafeUInt16( m_centralHeadersCurrentDisk ) );
+      writer.Write( ItemHeader.SafeUInt16( m_centralHeadersTotal ) );
+      writer.Write( ItemHeader.SafeUInt32( m_centralDirectorySize ) );
+      writer.Write( ItemHeader.SafeUInt32( m_centralDirectoryOffset ) );
+      writer.Write( checked( ( ushort )comment.Length ) );
+      writer.Write( comment );
+
+      EndHeader.WriteNoBreak( stream, writer );
     }
 
+    /// <summary>
+    /// The Zip64 end record, then its locator.
+    /// </summary>
     public void WriteZip64EndHeader( Stream stream )
     {
-      throw new NotSupportedException( "Writing zip files is not supported yet." );
+      BinaryWriter writer = new BinaryWriter( new MemoryStream() );
+
+      writer.Write( ZipEndHeaders.Zip64EndHeaderSignature );
+      writer.Write( ( ulong )44 );
+      writer.Write( ( ushort )ZipVersionField.VerZip64 );
+      writer.Write( ( ushort )ZipVersionField.VerZip64 );
+      writer.Write( m_diskNumber );
+      writer.Write( m_centralDiskNumber );
+      writer.Write( m_centralHeadersCurrentDisk );
+      writer.Write( m_centralHeadersTotal );
+      writer.Write( m_centralDirectorySize );
+      writer.Write( m_centralDirectoryOffset );
+
+      writer.Write( ZipEndHeaders.Zip64EndLocatorSignature );
+      writer.Write( m_zip64EndHeaderDiskNumber );
+      writer.Write( m_zip64EndHeaderOffset );
+      writer.Write( m_diskNumber + 1 );
+
+      EndHeader.WriteNoBreak( stream, writer );
+    }
+
+    private static void WriteNoBreak( Stream stream, BinaryWriter writer )
+    {
+      byte[] record = ( ( MemoryStream )writer.BaseStream ).ToArray();
+      IZipStream zipStream = stream.Find<IZipStream>();
+
+      if( zipStream == null )
+        stream.Write( record, 0, record.Length );
+      else
+        zipStream.WriteNoBreak( stream, record, 0, record.Length );
     }
 
     #endregion
@@ -90,7 +153,12 @@ namespace Xceed.Zip
 
     public bool Zip64Format
     {
-      get { return m_zip64Format; }
+      get
+      {
+        return m_zip64Format || ( m_diskNumber >= 0xFFFF ) || ( m_centralDiskNumber >= 0xFFFF )
+          || ( m_centralHeadersCurrentDisk >= 0xFFFF ) || ( m_centralHeadersTotal >= 0xFFFF )
+          || ( m_centralDirectorySize >= 0xFFFFFFFF ) || ( m_centralDirectoryOffset >= 0xFFFFFFFF );
+      }
       set { m_zip64Format = value; }
     }
 

@@ -24,9 +24,16 @@ namespace Xceed.Zip
 
     public abstract void Read( ItemHeader header, ItemHeader.TransientData textData, byte[] buffer, int offset, int size, bool fromCentralHeader );
 
-    public virtual void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    /// <summary>
+    /// Writes the tag, the size and the data, or nothing when the field has nothing to say.
+    /// </summary>
+    public abstract void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader );
+
+    internal void WriteField( BinaryWriter writer, byte[] data )
     {
-      throw new NotSupportedException( "Writing zip files is not supported yet." );
+      writer.Write( this.Signature );
+      writer.Write( checked( ( ushort )data.Length ) );
+      writer.Write( data );
     }
 
     protected static void CheckSize( int size, int needed )
@@ -77,6 +84,11 @@ namespace Xceed.Zip
     {
       m_data = new byte[ size ];
       Array.Copy( buffer, offset, m_data, 0, size );
+    }
+
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      this.WriteField( writer, m_data );
     }
 
     private short m_signature;
@@ -136,6 +148,39 @@ namespace Xceed.Zip
       if( fromCentralHeader && header.LocalHeaderDisk == 0xFFFF && offset + 4 <= end )
         header.LocalHeaderDisk = BitConverter.ToUInt32( buffer, offset );
     }
+
+    /// <summary>
+    /// The values whose 32-bit fields are full, in the order they are read; a local header
+    /// holds both sizes.
+    /// </summary>
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      bool bigSizes = ( header.UncompressedSize >= 0xFFFFFFFF ) || ( header.CompressedSize >= 0xFFFFFFFF );
+      BinaryWriter data = new BinaryWriter( new MemoryStream() );
+
+      if( forCentralHeader )
+      {
+        if( header.UncompressedSize >= 0xFFFFFFFF )
+          data.Write( header.UncompressedSize );
+        if( header.CompressedSize >= 0xFFFFFFFF )
+          data.Write( header.CompressedSize );
+        if( header.LocalHeaderOffset >= 0xFFFFFFFF )
+          data.Write( header.LocalHeaderOffset );
+        if( header.LocalHeaderDisk >= 0xFFFF )
+          data.Write( header.LocalHeaderDisk );
+      }
+      else if( bigSizes )
+      {
+        data.Write( header.UncompressedSize );
+        data.Write( header.CompressedSize );
+      }
+
+      if( data.BaseStream.Length > 0 )
+      {
+        header.HasZip64ExtraHeader = true;
+        this.WriteField( writer, ( ( MemoryStream )data.BaseStream ).ToArray() );
+      }
+    }
   }
 
   /// <summary>
@@ -174,6 +219,23 @@ namespace Xceed.Zip
         position += length;
       }
     }
+
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      DateTime lastWrite = header.LastModifiedDateTime;
+      if( lastWrite.Year < 1601 )
+        return;
+
+      BinaryWriter data = new BinaryWriter( new MemoryStream() );
+      data.Write( 0 );
+      data.Write( ( short )1 );
+      data.Write( ( ushort )24 );
+      data.Write( lastWrite.ToFileTime() );
+      data.Write( ( header.LastAccessedDateTime.Year < 1601 ) ? lastWrite.ToFileTime() : header.LastAccessedDateTime.ToFileTime() );
+      data.Write( ( header.CreationDateTime.Year < 1601 ) ? lastWrite.ToFileTime() : header.CreationDateTime.ToFileTime() );
+
+      this.WriteField( writer, ( ( MemoryStream )data.BaseStream ).ToArray() );
+    }
   }
 
   /// <summary>
@@ -199,6 +261,7 @@ namespace Xceed.Zip
 
       int end = offset + size;
       byte flags = buffer[ offset ];
+      m_flags = flags;
       int position = offset + 1;
 
       if( ( flags & 1 ) != 0 && position + 4 <= end )
@@ -221,6 +284,42 @@ namespace Xceed.Zip
     {
       return mg_unixEpoch.AddSeconds( BitConverter.ToInt32( buffer, position ) ).ToLocalTime();
     }
+
+    /// <summary>
+    /// The times that were read, from the entry's properties.
+    /// </summary>
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      byte flags = m_flags;
+      if( header.LastModifiedDateTime.Year < 1970 )
+        flags &= 0xFE;
+      if( header.LastAccessedDateTime.Year < 1970 )
+        flags &= 0xFD;
+      if( header.CreationDateTime.Year < 1970 )
+        flags &= 0xFB;
+
+      BinaryWriter data = new BinaryWriter( new MemoryStream() );
+      data.Write( flags );
+
+      if( ( flags & 1 ) != 0 )
+        data.Write( ExtendedTimeStampExtraHeader.ToSeconds( header.LastModifiedDateTime ) );
+
+      if( !forCentralHeader && ( flags & 2 ) != 0 )
+        data.Write( ExtendedTimeStampExtraHeader.ToSeconds( header.LastAccessedDateTime ) );
+
+      if( !forCentralHeader && ( flags & 4 ) != 0 )
+        data.Write( ExtendedTimeStampExtraHeader.ToSeconds( header.CreationDateTime ) );
+
+      this.WriteField( writer, ( ( MemoryStream )data.BaseStream ).ToArray() );
+    }
+
+    private static int ToSeconds( DateTime value )
+    {
+      return ( int )( value.ToUniversalTime() - mg_unixEpoch ).TotalSeconds;
+    }
+
+    // A field added to an entry tells all three times.
+    private byte m_flags = 7;
 
     private static readonly DateTime mg_unixEpoch = new DateTime( 1970, 1, 1, 0, 0, 0, DateTimeKind.Utc );
   }
@@ -255,6 +354,32 @@ namespace Xceed.Zip
       header.FileName = ItemHeader.FixFilename( Encoding.UTF8.GetString( buffer, offset + 5, size - 5 ) );
       header.IsFolder = header.FileName.EndsWith( Path.DirectorySeparatorChar.ToString() );
     }
+
+    /// <summary>
+    /// Written only when the header's own name does not hold the name in UTF-8.
+    /// </summary>
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      UTF8FilenameExtraHeader.WriteUnicodeText( this, writer, textData.FileNameArray, textData.RawFileName );
+    }
+
+    internal static void WriteUnicodeText( ExtraHeader extraHeader, BinaryWriter writer, char[] text, byte[] rawText )
+    {
+      if( text == null || rawText == null )
+        return;
+
+      if( Encoding.UTF8.GetString( rawText ) == new string( text ) )
+        return;
+
+      byte[] utf8 = Encoding.UTF8.GetBytes( text );
+
+      BinaryWriter data = new BinaryWriter( new MemoryStream() );
+      data.Write( ( byte )1 );
+      data.Write( Crc32Stream.CalculateCrc32( rawText, 0, rawText.Length, 0u ) );
+      data.Write( utf8 );
+
+      extraHeader.WriteField( writer, ( ( MemoryStream )data.BaseStream ).ToArray() );
+    }
   }
 
   /// <summary>
@@ -282,6 +407,15 @@ namespace Xceed.Zip
 
       textData.FileCommentCrc32 = BitConverter.ToUInt32( buffer, offset + 1 );
       header.FileComment = Encoding.UTF8.GetString( buffer, offset + 5, size - 5 );
+    }
+
+    /// <summary>
+    /// The comment is in the central header only.
+    /// </summary>
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      if( forCentralHeader )
+        UTF8FilenameExtraHeader.WriteUnicodeText( this, writer, textData.FileCommentArray, textData.RawFileComment );
     }
   }
 
@@ -315,11 +449,27 @@ namespace Xceed.Zip
       header.EncryptionStrength = 64 + 64 * buffer[ offset + 4 ];
       header.CompressionMethod = ( ZipCompressionMethod )BitConverter.ToUInt16( buffer, offset + 5 );
     }
+
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
+    {
+      if( !header.Encrypted || header.EncryptionMethod != EncryptionMethod.WinZipAes )
+        return;
+
+      BinaryWriter data = new BinaryWriter( new MemoryStream() );
+      data.Write( header.EncryptionVendorVersion );
+      data.Write( ( byte )'A' );
+      data.Write( ( byte )'E' );
+      data.Write( ( byte )( ( header.EncryptionStrength - 64 ) / 64 ) );
+      data.Write( ( ushort )header.CompressionMethod );
+
+      this.WriteField( writer, ( ( MemoryStream )data.BaseStream ).ToArray() );
+    }
   }
 
   /// <summary>
-  /// 0x554E, the Unicode header of this library's own writer. Its layout comes with writing,
-  /// which is not supported yet; when read, the name of the central header stays.
+  /// 0x554E, the Unicode header of this library's own writer, whose layout is not described
+  /// anywhere: it is read and written as nothing, and the names go in the header and in the
+  /// 0x7075 field.
   /// </summary>
   internal class UnicodeExtraHeader : ExtraHeader
   {
@@ -334,6 +484,10 @@ namespace Xceed.Zip
     }
 
     public override void Read( ItemHeader header, ItemHeader.TransientData textData, byte[] buffer, int offset, int size, bool fromCentralHeader )
+    {
+    }
+
+    public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
     {
     }
   }

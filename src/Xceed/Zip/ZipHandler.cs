@@ -1616,7 +1616,11 @@ namespace Xceed.Zip
                     }
 
                     if( m_endHeader.ZipComment != value )
+                    {
                         m_endHeader.ZipComment = value;
+                        m_dirty = Dirtiness.Dirty;
+                        this.RequiresUpdate();
+                    }
                 }
                 finally
                 {

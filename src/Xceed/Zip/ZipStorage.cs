@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xceed.FileSystem;
 using Xceed.Utils.Storage;
@@ -35,6 +36,23 @@ namespace Xceed.Zip
       zipStream.Seek( endHeader.CentralDirectoryOffset, SeekOrigin.Begin );
 
       base.ReadItems( session, source );
+
+      // The central headers tell where each entry starts and how much data it holds; its local
+      // header and the descriptor after its data are measured here, up to the next entry or the
+      // central directory, so that an entry added in place starts after them.
+      for( int index = 0; index < this.Items.Count; index++ )
+      {
+        StorageItem item = this.Items[ index ];
+
+        if( item.Location.DiskNumber != endHeader.CentralDiskNumber )
+          continue;
+
+        zipStream.Seek( item.Location.Offset + 26, SeekOrigin.Begin );
+        item.Location.HeaderSize = 30 + zipStream.BinaryReader.ReadUInt16() + zipStream.BinaryReader.ReadUInt16();
+
+        long nextOffset = ( index + 1 < this.Items.Count ) ? this.Items[ index + 1 ].Location.Offset : endHeader.CentralDirectoryOffset;
+        item.Location.FooterSize = Math.Max( 0, nextOffset - item.Location.Offset - item.Location.HeaderSize - item.Location.DataSize );
+      }
     }
 
     /// <summary>
@@ -74,6 +92,131 @@ namespace Xceed.Zip
     }
 
     #endregion
+
+    #region Writing
+
+    /// <summary>
+    /// A change that is in the central directory alone, such as the zip comment or the extra
+    /// headers of an entry, marks the handler dirty: the central directory is written again even
+    /// when no entry changed.
+    /// </summary>
+    public override void Update( FileSystemEventsSession session )
+    {
+      bool centralDirectoryOnly = ( this.ZipHandler.Dirty == Dirtiness.Dirty ) && this.StorageFile.Exists;
+      foreach( StorageItem item in this.Items )
+        centralDirectoryOnly &= ( item.State == StorageItemState.UpToDate );
+      foreach( Storage slave in this.Slaves )
+        centralDirectoryOnly = false;
+
+      this.ZipHandler.Dirty = Dirtiness.None;
+      base.Update( session );
+
+      if( centralDirectoryOnly )
+      {
+        Stream stream = new ZipStream( this.StorageFile.OpenWrite( false ) );
+        try
+        {
+          this.Complete( session, stream );
+        }
+        finally
+        {
+          stream.Close();
+        }
+      }
+    }
+
+    protected override bool HasEndingHeader
+    {
+      get { return true; }
+    }
+
+    protected override AbstractFile OnOpenWriteOpeningStorageFile( StorageItem item, AbstractFile storageFile, object context )
+    {
+      if( this.Slave )
+        return storageFile;
+
+      return this.ZipHandler.OpenWrite( null, storageFile, false );
+    }
+
+    protected override Stream OnOpenWriteStreamOpened( FileSystemEventsSession session, StorageItem item, Stream stream, object context )
+    {
+      return new ZipStream( stream );
+    }
+
+    protected override Stream OnUpdateStreamOpened( FileSystemEventsSession session, Stream stream, CommitFile commitFile )
+    {
+      if( commitFile != null )
+        this.ZipHandler.OpenWrite( session, this.StorageFile, false );
+
+      return new ZipStream( stream );
+    }
+
+    /// <summary>
+    /// The data is written: its size is the entry's compressed size, and the entry keeps a
+    /// descriptor or has its local header written again with the CRC and sizes.
+    /// </summary>
+    protected override void OnClosingWriteStream( NotifyStream notifyStream, Stream destStream, StorageItem item )
+    {
+      ( ( ItemHeader )item ).CompressedSize = item.Location.DataSize;
+
+      this.GetItemHandler( item ).WriteDescriptorHeader( destStream );
+    }
+
+    /// <summary>
+    /// An entry without data, such as a folder, is complete once its local header is written.
+    /// </summary>
+    protected override long UpdateEmptyItems( IEnumerable<StorageItem> emptyItems, Stream destStream, long offset )
+    {
+      foreach( StorageItem item in emptyItems )
+      {
+        if( item.State == StorageItemState.NeedUpdate )
+          this.GetItemHandler( item ).WriteLocalHeader( null, destStream.Find<ZipStream>() );
+      }
+
+      return base.UpdateEmptyItems( emptyItems, destStream, offset );
+    }
+
+    /// <summary>
+    /// The central directory and the end records follow the last entry, and end the file.
+    /// </summary>
+    protected override void Complete( FileSystemEventsSession session, Stream stream )
+    {
+      if( this.Slave )
+        return;
+
+      long endOffset = 0;
+      foreach( StorageItem item in this.Items )
+        endOffset = Math.Max( endOffset, item.Location.Offset + item.Location.TotalSize );
+
+      if( stream.CanSeek )
+        stream.Seek( endOffset, SeekOrigin.Begin );
+
+      this.ZipHandler.Flush( session, new PassThroughStream( stream ) );
+
+      if( stream.CanSeek )
+        stream.SetLength( stream.Position );
+    }
+
+    /// <summary>
+    /// Looked up without a reference, which can't be taken while the archive is rebuilt.
+    /// </summary>
+    private ZipItemHandler GetItemHandler( StorageItem item )
+    {
+      foreach( StorageItemHandler itemHandler in this.Handler.ItemHandlers )
+      {
+        if( itemHandler.Item == item )
+          return ( ZipItemHandler )itemHandler;
+      }
+
+      throw new FileSystemInternalException( "The entry " + item.FullName + " has no handler." );
+    }
+
+    private ZipHandler ZipHandler
+    {
+      get { return ( ZipHandler )this.Handler; }
+    }
+
+    #endregion
   }
 
   /// <summary>
@@ -89,13 +232,26 @@ namespace Xceed.Zip
   /// <summary>
   /// A stream on a zip file.
   /// </summary>
-  internal class ZipStream : PassThroughStream
+  internal class ZipStream : PassThroughStream, IZipStream
   {
     public ZipStream( Stream inner )
       : base( inner )
     {
       this.Transient = false;
     }
+
+    public bool AllowBreak
+    {
+      get { return m_allowBreak; }
+      set { m_allowBreak = value; }
+    }
+
+    public void WriteNoBreak( Stream stream, byte[] buffer, int offset, int count )
+    {
+      stream.Write( buffer, offset, count );
+    }
+
+    private bool m_allowBreak = true;
 
     public void ChangeDisk( uint diskNumber, DiskRequiredReason reason )
     {

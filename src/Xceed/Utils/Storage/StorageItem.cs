@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Xceed.FileSystem;
 
 namespace Xceed.Utils.Storage
 {
@@ -7,8 +8,9 @@ namespace Xceed.Utils.Storage
   {
     Unassigned,
     NeedUpdate,
-    UpToDate,
-    Discarded
+    Discarded,
+    // An item that holds its bytes unchanged is moved and laid out like an unassigned one.
+    UpToDate = Unassigned
   }
 
   internal enum DuplicateItemAction
@@ -96,9 +98,13 @@ namespace Xceed.Utils.Storage
 
     public abstract long WriteHeader( Stream dest );
 
+    /// <summary>
+    /// Rewrites the header in the place of the old one, which must keep its size.
+    /// </summary>
     public virtual void WriteHeader( Stream dest, long size )
     {
-      throw new NotSupportedException( "Writing items is not supported yet." );
+      if( this.WriteHeader( dest ) != size )
+        throw new FileSystemInternalException( "The header of " + this.FullName + " changed its size." );
     }
 
     public virtual long WriteFooter( Stream dest )
@@ -108,12 +114,13 @@ namespace Xceed.Utils.Storage
 
     public virtual void WriteFooter( Stream dest, long size )
     {
-      throw new NotSupportedException( "Writing items is not supported yet." );
+      if( this.WriteFooter( dest ) != size )
+        throw new FileSystemInternalException( "The footer of " + this.FullName + " changed its size." );
     }
 
     public virtual long WriteEmptyData( Stream dest )
     {
-      throw new NotSupportedException( "Writing items is not supported yet." );
+      return 0;
     }
 
     #endregion
@@ -128,20 +135,54 @@ namespace Xceed.Utils.Storage
 
   /// <summary>
   /// Keeps the place of an item that was removed or rewritten, so that its bytes stay
-  /// accounted for until the storage is updated. It is only made when an archive is changed.
+  /// accounted for until the storage is updated. It is never written.
   /// </summary>
   internal class DiscardedStorageItem : StorageItem
   {
     public DiscardedStorageItem( StorageItem item )
     {
-      throw new NotSupportedException( "Changing archives is not supported yet." );
+      m_fullName = item.FullName;
+
+      this.Location.DiskNumber = item.Location.DiskNumber;
+      this.Location.Offset = item.Location.Offset;
+      this.Location.HeaderSize = item.Location.HeaderSize;
+      this.Location.DataSize = item.Location.DataSize;
+      this.Location.FooterSize = item.Location.FooterSize;
+      this.Location.Storage = item.Location.Storage;
+      this.State = StorageItemState.Discarded;
     }
 
-    public override long CurrentHeaderSize { get { throw new NotSupportedException(); } }
-    public override string FullName { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-    public override bool RequiresUpdateOnMove { get { throw new NotSupportedException(); } }
-    public override long ReadHeader( Stream source ) { throw new NotSupportedException(); }
-    public override long SkipData( Stream source ) { throw new NotSupportedException(); }
-    public override long WriteHeader( Stream dest ) { throw new NotSupportedException(); }
+    public override long CurrentHeaderSize
+    {
+      get { return this.Location.HeaderSize; }
+    }
+
+    public override string FullName
+    {
+      get { return m_fullName; }
+      set { m_fullName = value; }
+    }
+
+    public override bool RequiresUpdateOnMove
+    {
+      get { return false; }
+    }
+
+    public override long ReadHeader( Stream source )
+    {
+      throw new FileSystemInternalException( "A discarded item cannot be read." );
+    }
+
+    public override long SkipData( Stream source )
+    {
+      return this.Location.DataSize;
+    }
+
+    public override long WriteHeader( Stream dest )
+    {
+      throw new FileSystemInternalException( "A discarded item cannot be written." );
+    }
+
+    private string m_fullName;
   }
 }

@@ -6,35 +6,65 @@ namespace Xceed.Utils.Streams
   internal delegate void StreamCopyProgress( long bytesWritten );
 
   /// <summary>
-  /// Copies between streams while an archive is rewritten, which is not supported yet.
+  /// Copies bytes between streams; a count of -1 copies up to the end of the source.
   /// </summary>
   internal static class StreamCopy
   {
     public static long Copy( Stream source, Stream dest, long count )
     {
-      throw new NotSupportedException( "Changing archives is not supported yet." );
+      return StreamCopy.Copy( source, dest, count, 65536, null );
     }
 
     public static long Copy( Stream source, Stream dest, long count, int bufferSize )
     {
-      throw new NotSupportedException( "Changing archives is not supported yet." );
+      return StreamCopy.Copy( source, dest, count, bufferSize, null );
     }
 
     public static long Copy( Stream source, Stream dest, long count, int bufferSize, StreamCopyProgress progress )
     {
-      throw new NotSupportedException( "Changing archives is not supported yet." );
+      byte[] buffer = new byte[ bufferSize ];
+      long copied = 0;
+
+      while( count < 0 || copied < count )
+      {
+        int read = source.Read( buffer, 0, ( count < 0 ) ? bufferSize : ( int )Math.Min( bufferSize, count - copied ) );
+        if( read == 0 )
+        {
+          if( count < 0 )
+            break;
+
+          throw new EndOfStreamException( "The source ended before all its bytes were copied." );
+        }
+
+        dest.Write( buffer, 0, read );
+        copied += read;
+
+        if( progress != null )
+          progress( read );
+      }
+
+      return copied;
     }
   }
 
   /// <summary>
-  /// Finds a stream of a given kind in a chain of wrapping streams, as writing archives needs;
-  /// not supported yet.
+  /// Finds a stream of a given kind in a chain of wrapping streams.
   /// </summary>
   internal static class cc
   {
     public static T Find<T>( this Stream stream ) where T : class
     {
-      throw new NotSupportedException( "Writing archives is not supported yet." );
+      while( stream != null )
+      {
+        T found = stream as T;
+        if( found != null )
+          return found;
+
+        PassThroughStream wrapper = stream as PassThroughStream;
+        stream = ( wrapper == null ) ? null : wrapper.InnerStream;
+      }
+
+      return null;
     }
   }
 
