@@ -194,5 +194,57 @@ namespace JobManager.Update.Tests
             Assert.Equal("added", ReadBack(zip, "added.txt"));
             Assert.Equal("renamed", ReadBack(zip, "other.txt"));
         }
+
+        private static string ReadEntry(AbstractFolder archive, string name, string password)
+        {
+            using (StreamReader reader = new StreamReader(((ZippedFile)archive.GetFile(name)).OpenRead(password)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        [Fact]
+        public void ZipCryptoAndAesEntriesReadBackWithTheirPasswordOnly()
+        {
+            string zip = Path.Combine(dir, "secret.zip");
+            Xceed.Zip.ZipArchive archive = new Xceed.Zip.ZipArchive(new DiskFile(zip));
+            byte[] text = Encoding.ASCII.GetBytes(new string('s', 3000));
+            archive.GetFile("crypto.txt").Create();
+            archive.GetFile("aes.txt").Create();
+
+            using (Stream stream = ((ZippedFile)archive.GetFile("crypto.txt")).OpenWrite(Xceed.Compression.CompressionMethod.Stored, Xceed.Compression.CompressionLevel.None, "pass", EncryptionMethod.Compatible, 0))
+                stream.Write(text, 0, text.Length);
+            using (Stream stream = ((ZippedFile)archive.GetFile("aes.txt")).OpenWrite(Xceed.Compression.CompressionMethod.Deflated, Xceed.Compression.CompressionLevel.Highest, "pass", EncryptionMethod.WinZipAes, 256))
+                stream.Write(text, 0, text.Length);
+
+            Xceed.Zip.ZipArchive reread = new Xceed.Zip.ZipArchive(new DiskFile(zip));
+            Assert.Equal(new string('s', 3000), ReadEntry(reread, "crypto.txt", "pass"));
+            Assert.Equal(new string('s', 3000), ReadEntry(reread, "aes.txt", "pass"));
+            Assert.Equal(256, ((ZippedFile)reread.GetFile("aes.txt")).EncryptionStrength);
+            Assert.Throws<InvalidDecryptionPasswordException>(() => ReadEntry(reread, "crypto.txt", "wrong"));
+            Assert.Throws<InvalidDecryptionPasswordException>(() => ReadEntry(reread, "aes.txt", "wrong"));
+            Assert.Throws<InvalidDecryptionPasswordException>(() => ReadEntry(reread, "aes.txt", ""));
+        }
+
+        [Fact]
+        public void AZipEncryptedByZipReads()
+        {
+            string zip = RunZip("-P pass", "a.txt", "encrypted text");
+
+            Assert.Equal("encrypted text", ReadEntry(new Xceed.Zip.ZipArchive(new DiskFile(zip)), "a.txt", "pass"));
+        }
+
+        [Fact]
+        public void AZipInsideAZipReads()
+        {
+            string inner = MakeZip("sub/inner.txt", "inner text");
+            string outer = Path.Combine(dir, "outer.zip");
+            using (System.IO.Compression.ZipArchive outerArchive = System.IO.Compression.ZipFile.Open(outer, ZipArchiveMode.Create))
+                outerArchive.CreateEntryFromFile(inner, "in.zip");
+
+            Xceed.Zip.ZipArchive archive = new Xceed.Zip.ZipArchive(new Xceed.Zip.ZipArchive(new DiskFile(outer)).GetFile("in.zip"));
+
+            Assert.Equal("inner text", ReadEntry(archive, "sub/inner.txt", ""));
+        }
     }
 }

@@ -4,32 +4,142 @@ using System.IO;
 namespace Xceed.FileSystem
 {
   /// <summary>
-  /// A file held in memory. Only the zip library's own ZipHandler.PrepareForReading, which
-  /// nothing calls, makes one; its members are not there yet.
+  /// A file held in memory, such as the seekable copy of a zip file that can only be read
+  /// forward. Its parent is the temporary folder, where it never appears.
   /// </summary>
   public class MemoryFile : AbstractFile
   {
     public MemoryFile()
     {
-      throw new NotSupportedException( "Memory files are not supported." );
+      m_name = "MemoryFile-" + Guid.NewGuid().ToString( "N" );
+      m_data = new byte[ 0 ];
     }
 
-    protected override void DoRefresh( FileSystemEventsSession session ) { throw new NotSupportedException(); }
-    protected internal override void DoCreate( FileSystemEventsSession session ) { throw new NotSupportedException(); }
-    protected internal override void DoDelete( FileSystemEventsSession session ) { throw new NotSupportedException(); }
-    protected override string DoName { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-    protected override string DoFullName { get { throw new NotSupportedException(); } }
-    protected override FileAttributes DoAttributes { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-    protected override DateTime DoCreationDateTime { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-    protected override DateTime DoLastWriteDateTime { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-    protected override DateTime DoLastAccessDateTime { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
-    protected override bool DoExists { get { throw new NotSupportedException(); } }
-    public override bool IsSameAs( FileSystemItem target ) { throw new NotSupportedException(); }
-    protected override AbstractFolder DoParentFolder { get { throw new NotSupportedException(); } }
-    protected override AbstractFolder DoRootFolder { get { throw new NotSupportedException(); } }
-    protected override bool IsPathRooted( string path ) { throw new NotSupportedException(); }
-    protected override long DoSize { get { throw new NotSupportedException(); } }
-    protected override Stream DoOpenRead( FileSystemEventsSession session, FileShare share ) { throw new NotSupportedException(); }
-    protected override Stream DoOpenWrite( FileSystemEventsSession session, bool overwrite, FileShare share ) { throw new NotSupportedException(); }
+    #region FileSystemItem implementation
+
+    protected override void DoRefresh( FileSystemEventsSession session )
+    {
+    }
+
+    protected internal override void DoCreate( FileSystemEventsSession session )
+    {
+      m_data = new byte[ 0 ];
+      m_creationDateTime = m_lastWriteDateTime = m_lastAccessDateTime = DateTime.Now;
+      m_exists = true;
+    }
+
+    protected internal override void DoDelete( FileSystemEventsSession session )
+    {
+      m_data = new byte[ 0 ];
+      m_exists = false;
+    }
+
+    protected override string DoName
+    {
+      get { return m_name; }
+      set { m_name = value; }
+    }
+
+    protected override string DoFullName
+    {
+      get { return Path.Combine( this.DoParentFolder.FullName, m_name ); }
+    }
+
+    protected override FileAttributes DoAttributes
+    {
+      get { return FileAttributes.Normal; }
+      set { }
+    }
+
+    protected override DateTime DoCreationDateTime
+    {
+      get { return m_creationDateTime; }
+      set { m_creationDateTime = value; }
+    }
+
+    protected override DateTime DoLastWriteDateTime
+    {
+      get { return m_lastWriteDateTime; }
+      set { m_lastWriteDateTime = value; }
+    }
+
+    protected override DateTime DoLastAccessDateTime
+    {
+      get { return m_lastAccessDateTime; }
+      set { m_lastAccessDateTime = value; }
+    }
+
+    protected override bool DoExists
+    {
+      get { return m_exists; }
+    }
+
+    public override bool IsSameAs( FileSystemItem target )
+    {
+      return object.ReferenceEquals( target, this );
+    }
+
+    protected override AbstractFolder DoParentFolder
+    {
+      get { return new DiskFolder( Path.GetTempPath() ); }
+    }
+
+    protected override AbstractFolder DoRootFolder
+    {
+      get { return this.DoParentFolder.RootFolder; }
+    }
+
+    protected override bool IsPathRooted( string path )
+    {
+      return false;
+    }
+
+    #endregion
+
+    #region AbstractFile implementation
+
+    protected override long DoSize
+    {
+      get { return m_data.Length; }
+    }
+
+    protected override Stream DoOpenRead( FileSystemEventsSession session, FileShare share )
+    {
+      if( !m_exists )
+        throw new ItemDoesNotExistException( this );
+
+      return new MemoryStream( m_data, false );
+    }
+
+    /// <summary>
+    /// The bytes written become the file's content when the stream is closed.
+    /// </summary>
+    protected override Stream DoOpenWrite( FileSystemEventsSession session, bool overwrite, FileShare share )
+    {
+      MemoryStream content = new MemoryStream();
+      if( !overwrite )
+        content.Write( m_data, 0, m_data.Length );
+
+      m_exists = true;
+
+      Xceed.Utils.Streams.NotifyStream stream = new Xceed.Utils.Streams.NotifyStream( content, content );
+      stream.ClosingStream += new Xceed.Utils.Streams.NotifyStreamClosingEventHandler( this.ContentClosing );
+      return stream;
+    }
+
+    #endregion
+
+    private void ContentClosing( object sender, Xceed.Utils.Streams.NotifyStreamArgs args )
+    {
+      m_data = ( ( MemoryStream )args.UserData ).ToArray();
+      m_lastWriteDateTime = DateTime.Now;
+    }
+
+    private string m_name;
+    private byte[] m_data;
+    private bool m_exists;
+    private DateTime m_creationDateTime;
+    private DateTime m_lastWriteDateTime;
+    private DateTime m_lastAccessDateTime;
   }
 }

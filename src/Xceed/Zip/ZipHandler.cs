@@ -559,6 +559,17 @@ namespace Xceed.Zip
         protected override Stream OnPreparingRefreshStream( FileSystemEventsSession session, FileShare share, Stream stream )
         {
             stream = base.OnPreparingRefreshStream( session, share, stream );
+
+            // A zip file that can't seek, such as a zip inside a zip, is read from a copy in
+            // memory made afresh.
+            if( !stream.CanSeek )
+            {
+                m_cachedFile = null;
+                m_cachedStreams.Push( stream );
+                this.PrepareForReading();
+                stream = m_cachedStreams.Pop();
+            }
+
             ZipRefreshStream refreshStream = new ZipRefreshStream( session, ( ZipStorage )this.MainStorage, stream, false );
 
             // Let the BinaryReader wrap the ZipRefreshStream for better performance

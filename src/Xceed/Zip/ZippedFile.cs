@@ -538,7 +538,7 @@ namespace Xceed.Zip
 					}
 					catch( Exception ex )
 					{
-						throw this.PrepareException( ex );
+						throw this.PrepareException( ex ) ?? ex;
 					}
 
 					return stream;
@@ -615,7 +615,7 @@ namespace Xceed.Zip
 			}
 			catch( Exception ex )
 			{
-				throw this.PrepareException( ex );
+				throw this.PrepareException( ex ) ?? ex;
 			}
 
 			return stream;
@@ -655,7 +655,7 @@ namespace Xceed.Zip
 			}
 			catch( Exception ex )
 			{
-				throw this.PrepareException( ex );
+				throw this.PrepareException( ex ) ?? ex;
 			}
 
 			return stream;
