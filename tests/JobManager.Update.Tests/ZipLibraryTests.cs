@@ -246,5 +246,17 @@ namespace JobManager.Update.Tests
 
             Assert.Equal("inner text", ReadEntry(archive, "sub/inner.txt", ""));
         }
+
+        [Fact]
+        public void ASplitZipMadeByZipReadsAcrossItsParts()
+        {
+            string text = new string('p', 150000) + "end";
+            string zip = RunZip("-0 -s 64k", "big.txt", text);
+            Assert.True(File.Exists(Path.ChangeExtension(zip, ".z02")));
+
+            Extract(zip, Path.Combine(dir, "out"));
+
+            Assert.Equal(text, File.ReadAllText(Path.Combine(dir, "out", "big.txt")));
+        }
     }
 }

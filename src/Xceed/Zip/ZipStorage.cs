@@ -31,7 +31,7 @@ namespace Xceed.Zip
       EndHeader endHeader = ( ( ZipHandler )this.Handler ).ReadEndHeader( zipStream.BinaryReader, zipStream );
 
       if( endHeader.CentralDiskNumber != endHeader.DiskNumber )
-        throw new NotSupportedException( "Split and spanned zip files are not supported yet." );
+        zipStream.ChangeDisk( endHeader.CentralDiskNumber, DiskRequiredReason.Reading );
 
       zipStream.Seek( endHeader.CentralDirectoryOffset, SeekOrigin.Begin );
 
@@ -39,13 +39,11 @@ namespace Xceed.Zip
 
       // The central headers tell where each entry starts and how much data it holds; its local
       // header and the descriptor after its data are measured here, up to the next entry or the
-      // central directory, so that an entry added in place starts after them.
-      for( int index = 0; index < this.Items.Count; index++ )
+      // central directory, so that an entry added in place starts after them. A split zip file
+      // is never changed in place.
+      for( int index = 0; index < this.Items.Count && !this.ZipHandler.CanSplit; index++ )
       {
         StorageItem item = this.Items[ index ];
-
-        if( item.Location.DiskNumber != endHeader.CentralDiskNumber )
-          continue;
 
         zipStream.Seek( item.Location.Offset + 26, SeekOrigin.Begin );
         item.Location.HeaderSize = 30 + zipStream.BinaryReader.ReadUInt16() + zipStream.BinaryReader.ReadUInt16();
@@ -60,15 +58,31 @@ namespace Xceed.Zip
     /// </summary>
     protected override StorageItem ReadItem( FileSystemEventsSession session, Stream source, ref bool endOfStorage )
     {
-      BinaryReader reader = ( ( ZipReadStream )source ).BinaryReader;
+      byte[] signature = ( ( ZipReadStream )source ).BinaryReader.ReadBytes( 4 );
 
-      if( source.Length - source.Position < 4 || reader.ReadUInt32() != ItemHeader.CentralSignature )
+      if( signature.Length < 4 || BitConverter.ToUInt32( signature, 0 ) != ItemHeader.CentralSignature )
       {
         endOfStorage = true;
         return null;
       }
 
       return base.ReadItem( session, source, ref endOfStorage );
+    }
+
+    /// <summary>
+    /// The parts of a split zip file are read as one stream, from the current part on.
+    /// </summary>
+    protected override Stream OnReadStreamOpened( FileSystemEventsSession session, StorageItem item, Stream stream, object context )
+    {
+      if( this.Slave || !this.ZipHandler.CanSplit )
+        return stream;
+
+      ZipReadStream zipStream = stream as ZipReadStream;
+      if( zipStream == null )
+        return new ZipReadStream( stream, this, session );
+
+      zipStream.StartAtCurrentPart();
+      return zipStream;
     }
 
     /// <summary>
@@ -230,14 +244,25 @@ namespace Xceed.Zip
   }
 
   /// <summary>
-  /// A stream on a zip file.
+  /// A stream on a zip file. On a split zip file it reads on from the end of a part into the
+  /// next one; its positions then go on counting from the start of the part it started at.
   /// </summary>
   internal class ZipStream : PassThroughStream, IZipStream
   {
     public ZipStream( Stream inner )
+      : this( inner, null, null )
+    {
+    }
+
+    public ZipStream( Stream inner, ZipStorage storage, FileSystemEventsSession session )
       : base( inner )
     {
       this.Transient = false;
+      m_storage = storage;
+      m_session = session;
+
+      if( storage != null )
+        m_diskNumber = ( ( ZipHandler )storage.Handler ).CurrentDiskNumber;
     }
 
     public bool AllowBreak
@@ -251,12 +276,70 @@ namespace Xceed.Zip
       stream.Write( buffer, offset, count );
     }
 
-    private bool m_allowBreak = true;
+    public override long Length
+    {
+      get { return m_partOffset + base.Length; }
+    }
 
+    public override long Position
+    {
+      get { return m_partOffset + base.Position; }
+      set { this.Seek( value, SeekOrigin.Begin ); }
+    }
+
+    public override long Seek( long offset, SeekOrigin origin )
+    {
+      if( origin == SeekOrigin.Begin )
+        offset -= m_partOffset;
+
+      return m_partOffset + base.Seek( offset, origin );
+    }
+
+    public override int Read( byte[] buffer, int offset, int count )
+    {
+      int read = base.Read( buffer, offset, count );
+
+      if( read == 0 && count > 0 && m_storage != null && m_diskNumber < ( ( ZipHandler )m_storage.Handler ).LastDiskNumber )
+      {
+        long partEnd = this.Length;
+
+        this.ChangeDisk( m_diskNumber + 1, DiskRequiredReason.Reading );
+        m_partOffset = partEnd;
+        read = base.Read( buffer, offset, count );
+      }
+
+      return read;
+    }
+
+    /// <summary>
+    /// Goes on with another part of the zip file, from its start.
+    /// </summary>
     public void ChangeDisk( uint diskNumber, DiskRequiredReason reason )
     {
-      throw new NotSupportedException( "Split and spanned zip files are not supported yet." );
+      ZipHandler handler = ( ZipHandler )m_storage.Handler;
+
+      handler.ChangeDisk( m_session as ZipEventsSession, diskNumber, reason );
+      m_storage.DiskChanged( false, diskNumber, handler.CurrentZipFile );
+
+      this.InnerStream.Close();
+      this.InnerStream = handler.CurrentZipFile.OpenRead( FileShare.Read );
+      m_diskNumber = diskNumber;
+      m_partOffset = 0;
     }
+
+    /// <summary>
+    /// Positions count again from the start of the part the stream is on.
+    /// </summary>
+    public void StartAtCurrentPart()
+    {
+      m_partOffset = 0;
+    }
+
+    private ZipStorage m_storage;
+    private FileSystemEventsSession m_session;
+    private uint m_diskNumber;
+    private long m_partOffset;
+    private bool m_allowBreak = true;
   }
 
   /// <summary>
@@ -266,6 +349,11 @@ namespace Xceed.Zip
   {
     public ZipReadStream( Stream inner )
       : base( inner )
+    {
+    }
+
+    public ZipReadStream( Stream inner, ZipStorage storage, FileSystemEventsSession session )
+      : base( inner, storage, session )
     {
     }
 
@@ -284,7 +372,7 @@ namespace Xceed.Zip
   internal class ZipRefreshStream : ZipReadStream
   {
     public ZipRefreshStream( FileSystemEventsSession session, ZipStorage storage, Stream inner, bool transient )
-      : base( inner )
+      : base( inner, storage, session )
     {
       this.Transient = transient;
     }

@@ -21,6 +21,7 @@ namespace Xceed.Utils.Streams
     public Stream InnerStream
     {
       get { return m_inner; }
+      protected set { m_inner = value; }
     }
 
     /// <summary>
