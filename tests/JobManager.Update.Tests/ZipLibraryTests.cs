@@ -258,5 +258,18 @@ namespace JobManager.Update.Tests
 
             Assert.Equal(text, File.ReadAllText(Path.Combine(dir, "out", "big.txt")));
         }
+
+        [Fact]
+        public void AChangedSplitZipIsWrittenWholeInOneFile()
+        {
+            string text = new string('p', 150000) + "end";
+            string zip = RunZip("-0 -s 64k", "big.txt", text);
+
+            using (Stream stream = new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("added.txt").CreateWrite())
+                stream.Write(Encoding.ASCII.GetBytes("added"), 0, 5);
+
+            Assert.Equal(text, ReadBack(zip, "big.txt"));
+            Assert.Equal("added", ReadBack(zip, "added.txt"));
+        }
     }
 }

@@ -201,7 +201,7 @@ namespace Xceed.Zip
                 // Defaults to Continue only when part names can be worked out, or when an update
                 // starts on disk 0; otherwise the event must supply the file itself or the call
                 // fails.
-                if( ( m_activeSplitNameFormat != SplitNameFormat.None ) || ( ( reason == DiskRequiredReason.Updating ) && ( this.CurrentDiskNumber == 0 ) ) )
+                if( ( m_activeSplitNameFormat != SplitNameFormat.None ) || ( ( reason == DiskRequiredReason.Updating ) && ( diskNumber == 0 ) ) )
                     action = DiskRequiredAction.Continue;
 
                 DiskRequiredEventArgs diskRequiredEventArgs = new DiskRequiredEventArgs( reason, GetSplitFile( this.LastZipFile, this.LastDiskNumber, diskNumber, m_activeSplitNameFormat ), ( int ) ( diskNumber + 1 ), this.SplitSize, action );

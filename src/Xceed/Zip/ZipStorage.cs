@@ -144,25 +144,74 @@ namespace Xceed.Zip
       get { return true; }
     }
 
-    protected override AbstractFile OnOpenWriteOpeningStorageFile( StorageItem item, AbstractFile storageFile, object context )
-    {
-      if( this.Slave )
-        return storageFile;
-
-      return this.ZipHandler.OpenWrite( null, storageFile, false );
-    }
-
     protected override Stream OnOpenWriteStreamOpened( FileSystemEventsSession session, StorageItem item, Stream stream, object context )
     {
       return new ZipStream( stream );
     }
 
+    /// <summary>
+    /// A split zip file is never changed in place: it is written again whole, in one file.
+    /// </summary>
     protected override Stream OnUpdateStreamOpened( FileSystemEventsSession session, Stream stream, CommitFile commitFile )
     {
-      if( commitFile != null )
-        this.ZipHandler.OpenWrite( session, this.StorageFile, false );
+      if( commitFile == null && !this.Slave && this.ZipHandler.CanSplit )
+      {
+        stream.Close();
+        return null;
+      }
+
+      if( m_lastPart != null )
+        this.DiskChanged( true, 0, this.StorageFile );
 
       return new ZipStream( stream );
+    }
+
+    /// <summary>
+    /// The zip file is written again under its own name, while its old last part, renamed, is
+    /// still read.
+    /// </summary>
+    protected override AbstractFile OnUpdateCreatingCommitFile( FileSystemEventsSession session, AbstractFile matchingFile, AbstractFolder alternateWorkingFolder )
+    {
+      if( this.Slave || !this.ZipHandler.CanSplit )
+        return matchingFile;
+
+      AbstractFile zipFile = this.ZipHandler.LastZipFile;
+      m_lastPart = zipFile.ParentFolder.GetFile( zipFile.Name );
+      return m_lastPart;
+    }
+
+    /// <summary>
+    /// The entries of a split zip file are read from their own part, after their local header.
+    /// </summary>
+    protected override long OnMoveItemsSeekToData( FileSystemEventsSession session, Stream sourceStream, StorageItem item )
+    {
+      if( m_lastPart == null )
+        return base.OnMoveItemsSeekToData( session, sourceStream, item );
+
+      ZipStream zipStream = sourceStream.Find<ZipStream>();
+      zipStream.ChangeDisk( item.Location.DiskNumber, DiskRequiredReason.Reading );
+
+      BinaryReader reader = new BinaryReader( zipStream );
+      zipStream.Seek( item.Location.Offset + 26, SeekOrigin.Begin );
+      long headerSize = 30 + reader.ReadUInt16() + reader.ReadUInt16();
+
+      return zipStream.Seek( item.Location.Offset + headerSize, SeekOrigin.Begin );
+    }
+
+    /// <summary>
+    /// Opens the part that the handler changed to; while a split zip file is written again, its
+    /// last part is the renamed one.
+    /// </summary>
+    internal Stream OpenPart( uint diskNumber )
+    {
+      AbstractFile part = this.ZipHandler.CurrentZipFile;
+
+      if( m_lastPart == null )
+        this.DiskChanged( false, diskNumber, part );
+      else if( diskNumber == this.ZipHandler.LastDiskNumber )
+        part = m_lastPart;
+
+      return part.OpenRead( FileShare.Read );
     }
 
     /// <summary>
@@ -198,6 +247,9 @@ namespace Xceed.Zip
       if( this.Slave )
         return;
 
+      this.ZipHandler.OpenWrite( session, this.StorageFile, false );
+      m_lastPart = null;
+
       long endOffset = 0;
       foreach( StorageItem item in this.Items )
         endOffset = Math.Max( endOffset, item.Location.Offset + item.Location.TotalSize );
@@ -229,6 +281,8 @@ namespace Xceed.Zip
     {
       get { return ( ZipHandler )this.Handler; }
     }
+
+    private AbstractFile m_lastPart;
 
     #endregion
   }
@@ -319,10 +373,9 @@ namespace Xceed.Zip
       ZipHandler handler = ( ZipHandler )m_storage.Handler;
 
       handler.ChangeDisk( m_session as ZipEventsSession, diskNumber, reason );
-      m_storage.DiskChanged( false, diskNumber, handler.CurrentZipFile );
 
       this.InnerStream.Close();
-      this.InnerStream = handler.CurrentZipFile.OpenRead( FileShare.Read );
+      this.InnerStream = m_storage.OpenPart( diskNumber );
       m_diskNumber = diskNumber;
       m_partOffset = 0;
     }
