@@ -271,5 +271,47 @@ namespace JobManager.Update.Tests
             Assert.Equal(text, ReadBack(zip, "big.txt"));
             Assert.Equal("added", ReadBack(zip, "added.txt"));
         }
+
+        [Theory]
+        [InlineData(Xceed.Compression.CompressionMethod.Deflated64)]
+        [InlineData(Xceed.Compression.CompressionMethod.BZip2)]
+        [InlineData(Xceed.Compression.CompressionMethod.LZMA)]
+        [InlineData(Xceed.Compression.CompressionMethod.PPMd)]
+        [InlineData(Xceed.Compression.CompressionMethod.BWT)]
+        public void AnEntryWrittenWithAMethodReadsBack(Xceed.Compression.CompressionMethod method)
+        {
+            string text = new string('m', 70000) + "some text to code";
+            string zip = Path.Combine(dir, "methods.zip");
+            ZippedFile file = (ZippedFile)new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("entry.txt");
+            file.Create();
+
+            using (Stream stream = file.OpenWrite(method, Xceed.Compression.CompressionLevel.Normal, "", EncryptionMethod.Compatible, 0))
+                stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+
+            ZippedFile reread = (ZippedFile)new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("entry.txt");
+            Assert.Equal(method, reread.CompressionMethod);
+            Assert.Equal(text, ReadEntry(reread.ParentFolder, "entry.txt", ""));
+        }
+
+        [Theory]
+        [InlineData("Deflate64")]
+        [InlineData("BZip2")]
+        [InlineData("LZMA")]
+        [InlineData("PPMd")]
+        public void AZipMadeBy7zWithAMethodExtracts(string method)
+        {
+            string text = new string('7', 70000) + "seven";
+            Directory.CreateDirectory(Path.Combine(dir, "in"));
+            File.WriteAllText(Path.Combine(dir, "in", "a.txt"), text);
+            string zip = Path.Combine(dir, method + ".zip");
+            Process sevenZip = Process.Start(new ProcessStartInfo("7z", "a -tzip -mm=" + method + " " + zip + " a.txt") { WorkingDirectory = Path.Combine(dir, "in"), UseShellExecute = false, RedirectStandardOutput = true });
+            sevenZip.StandardOutput.ReadToEnd();
+            sevenZip.WaitForExit();
+            Assert.Equal(0, sevenZip.ExitCode);
+
+            Extract(zip, Path.Combine(dir, "out"));
+
+            Assert.Equal(text, File.ReadAllText(Path.Combine(dir, "out", "a.txt")));
+        }
     }
 }

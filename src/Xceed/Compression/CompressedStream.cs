@@ -1,13 +1,18 @@
 using System;
 using System.IO;
 using System.IO.Compression;
+using SharpCompress.Compressors.BZip2;
+using SharpCompress.Compressors.Deflate64;
+using SharpCompress.Compressors.PPMd;
 using Xceed.Utils.Streams;
 
 namespace Xceed.Compression
 {
   /// <summary>
   /// Compresses the data written to a writable inner stream, and decompresses the data read
-  /// from any other. Stored and Deflated are supported; the other methods are not yet.
+  /// from any other. Deflated uses System.IO.Compression; Deflate64 (read), BZip2, LZMA and
+  /// PPMd use SharpCompress; Deflate64 is written in stored blocks and BWT is this library's
+  /// own stand-in (see StoredDeflateStream and BwtStream).
   /// </summary>
   internal class CompressedStream : PassThroughStream
   {
@@ -32,11 +37,28 @@ namespace Xceed.Compression
           break;
 
         case CompressionMethod.Deflated64:
+          m_engine = m_writing
+            ? ( Stream )new StoredDeflateStream( inner )
+            : new Deflate64Stream( inner, SharpCompress.Compressors.CompressionMode.Decompress );
+          break;
+
         case CompressionMethod.BZip2:
+          m_engine = new BZip2Stream( inner, m_writing ? SharpCompress.Compressors.CompressionMode.Compress : SharpCompress.Compressors.CompressionMode.Decompress, false );
+          break;
+
         case CompressionMethod.LZMA:
+          m_engine = m_writing
+            ? new ManagedLZMACompressor( level, LZMAHeaderType.Zip ).CreateStream( inner )
+            : new ManagedLZMADecompressor( -1, -1, LZMAHeaderType.Zip ).CreateStream( inner );
+          break;
+
         case CompressionMethod.PPMd:
+          m_engine = CompressedStream.CreatePpmdStream( inner, level, m_writing );
+          break;
+
         case CompressionMethod.BWT:
-          throw new NotSupportedException( "The " + method + " compression method is not supported yet." );
+          m_engine = new BwtStream( inner, m_writing );
+          break;
 
         default:
           throw new ArgumentException( "Unknown compression method.", "method" );
@@ -52,13 +74,16 @@ namespace Xceed.Compression
     public CompressedStream( Stream inner, Compressor compressor )
       : base( inner )
     {
-      throw new NotSupportedException( "Compressing is not supported yet." );
+      this.Transient = false;
+      m_writing = true;
+      m_engine = compressor.CreateStream( inner );
     }
 
     public CompressedStream( Stream inner, Decompressor decompressor )
       : base( inner )
     {
-      throw new NotSupportedException( "Decompressing with a decompressor is not supported yet." );
+      this.Transient = false;
+      m_engine = decompressor.CreateStream( inner );
     }
 
     #endregion
@@ -97,7 +122,7 @@ namespace Xceed.Compression
       {
         return m_engine.Read( buffer, offset, count );
       }
-      catch( InvalidDataException e )
+      catch( Exception e ) when( e is InvalidDataException || e is SharpCompress.Common.SharpCompressException )
       {
         throw new CompressionException( "The compressed data is invalid.", e );
       }
@@ -152,6 +177,42 @@ namespace Xceed.Compression
       }
     }
 
+    /// <summary>
+    /// The zip variant I of PPMd: a 2-byte header holds the model order, the memory size in MB
+    /// and the restoration method, then the coded data.
+    /// </summary>
+    private static Stream CreatePpmdStream( Stream inner, CompressionLevel level, bool writing )
+    {
+      PpmdProperties properties;
+
+      if( writing )
+      {
+        switch( level )
+        {
+          case CompressionLevel.None:
+          case CompressionLevel.Lowest:
+            properties = new PpmdProperties( 4 << 20, 4 );
+            break;
+
+          case CompressionLevel.Highest:
+            properties = new PpmdProperties( 64 << 20, 16 );
+            break;
+
+          default:
+            properties = new PpmdProperties( 16 << 20, 6 );
+            break;
+        }
+
+        inner.Write( properties.Properties, 0, 2 );
+      }
+      else
+      {
+        properties = new PpmdProperties( new BinaryReader( inner ).ReadBytes( 2 ) );
+      }
+
+      return new PpmdStream( properties, inner, writing );
+    }
+
     #region Private fields
 
     private Stream m_engine;
@@ -165,6 +226,10 @@ namespace Xceed.Compression
   /// </summary>
   public abstract class Compressor
   {
+    /// <summary>
+    /// The stream that compresses what is written to it into the inner stream.
+    /// </summary>
+    internal abstract Stream CreateStream( Stream inner );
   }
 
   /// <summary>
@@ -172,5 +237,9 @@ namespace Xceed.Compression
   /// </summary>
   public abstract class Decompressor
   {
+    /// <summary>
+    /// The stream that reads the inner stream decompressed.
+    /// </summary>
+    internal abstract Stream CreateStream( Stream inner );
   }
 }

@@ -1,17 +1,23 @@
 using System;
 using System.IO;
+using SharpCompress.Compressors.LZMA;
 
 namespace Xceed.Compression
 {
   /// <summary>
-  /// LZMA encoder and decoder. The LZMA method is not supported yet: they exist with the members
-  /// that the zip and LZMA streams call.
+  /// LZMA encoder, on SharpCompress's LZMA coder, with an end-of-stream marker. A zip header
+  /// comes before the data: the 2-byte version of the coder, the 2-byte size of the properties,
+  /// then the 5 properties bytes.
   /// </summary>
   public class ManagedLZMACompressor : Compressor
   {
     public ManagedLZMACompressor( CompressionLevel level, LZMAHeaderType headerType )
     {
-      throw new NotSupportedException( "The LZMA compression method is not supported yet." );
+      m_headerType = headerType;
+
+      // The dictionary grows with the level: 64 KB, 1 MB or 16 MB.
+      int dictionarySize = ( level <= CompressionLevel.Lowest ) ? ( 1 << 16 ) : ( ( level == CompressionLevel.Highest ) ? ( 1 << 24 ) : ( 1 << 20 ) );
+      m_encoderProperties = new LzmaEncoderProperties( true, dictionarySize );
     }
 
     public ManagedLZMACompressor( LZMAOptions options, LZMAHeaderType headerType )
@@ -28,25 +34,69 @@ namespace Xceed.Compression
     {
       throw new NotSupportedException();
     }
+
+    internal override Stream CreateStream( Stream inner )
+    {
+      LzmaStream stream = new LzmaStream( m_encoderProperties, false, inner );
+
+      if( m_headerType == LZMAHeaderType.Zip )
+      {
+        inner.Write( new byte[] { 9, 20, 5, 0 }, 0, 4 );
+        inner.Write( stream.Properties, 0, stream.Properties.Length );
+      }
+
+      return stream;
+    }
+
+    private LZMAHeaderType m_headerType;
+    private LzmaEncoderProperties m_encoderProperties;
   }
 
+  /// <summary>
+  /// LZMA decoder, on SharpCompress's LZMA coder. A size of -1 is not known: the data then
+  /// ends with its end-of-stream marker or with the inner stream.
+  /// </summary>
   public class ManagedLZMADecompressor : Decompressor
   {
     public ManagedLZMADecompressor( long compressedSize, long uncompressedSize, LZMAHeaderType headerType )
     {
-      throw new NotSupportedException( "The LZMA compression method is not supported yet." );
+      m_compressedSize = compressedSize;
+      m_uncompressedSize = uncompressedSize;
+      m_headerType = headerType;
     }
 
     public long UncompressedSize
     {
-      get { throw new NotSupportedException(); }
-      set { throw new NotSupportedException(); }
+      get { return m_uncompressedSize; }
+      set { m_uncompressedSize = value; }
+    }
+
+    internal override Stream CreateStream( Stream inner )
+    {
+      long compressedSize = m_compressedSize;
+
+      if( m_headerType == LZMAHeaderType.Zip )
+      {
+        BinaryReader reader = new BinaryReader( inner );
+        reader.ReadUInt16();
+        m_properties = reader.ReadBytes( reader.ReadUInt16() );
+
+        if( compressedSize >= 0 )
+          compressedSize -= 4 + m_properties.Length;
+      }
+
+      return new LzmaStream( m_properties, inner, compressedSize, m_uncompressedSize );
     }
 
     public void SetLZMAProperties( byte[] properties )
     {
       throw new NotSupportedException();
     }
+
+    private long m_compressedSize;
+    private long m_uncompressedSize;
+    private LZMAHeaderType m_headerType;
+    private byte[] m_properties;
   }
 
   public class LZMAOptions
