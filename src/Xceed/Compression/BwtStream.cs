@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Xceed.Utils.Streams;
 
 namespace Xceed.Compression
 {
@@ -11,10 +10,10 @@ namespace Xceed.Compression
   /// with no further coding. An entry written with it reads back here only; other zip tools
   /// can't read it.
   /// </summary>
-  internal class BwtStream : PassThroughStream
+  internal class BwtStream : BlockStream
   {
     public BwtStream( Stream inner, bool writing )
-      : base( inner )
+      : base( inner, 65536 )
     {
       m_writing = writing;
       if( !writing )
@@ -29,11 +28,6 @@ namespace Xceed.Compression
     public override bool CanWrite
     {
       get { return m_writing; }
-    }
-
-    public override bool CanSeek
-    {
-      get { return false; }
     }
 
     public override int Read( byte[] buffer, int offset, int count )
@@ -61,32 +55,12 @@ namespace Xceed.Compression
       return length;
     }
 
-    public override void Write( byte[] buffer, int offset, int count )
-    {
-      while( count > 0 )
-      {
-        if( m_blockLength == m_block.Length )
-          this.WriteBlock();
-
-        int length = Math.Min( count, m_block.Length - m_blockLength );
-        Array.Copy( buffer, offset, m_block, m_blockLength, length );
-        m_blockLength += length;
-        offset += length;
-        count -= length;
-      }
-    }
-
-    protected override void Dispose( bool disposing )
-    {
-      if( disposing && m_writing && !this.IsClosed && m_blockLength > 0 )
-        this.WriteBlock();
-
-      base.Dispose( disposing );
-    }
-
-    private void WriteBlock()
+    protected override void WriteBlock( bool final )
     {
       int n = m_blockLength;
+      if( n == 0 )
+        return;
+
       int[] rotations = BwtStream.SortRotations( m_block, n );
       byte[] output = new byte[ n ];
       int primaryIndex = 0;
@@ -181,8 +155,6 @@ namespace Xceed.Compression
 
     private bool m_writing;
     private BinaryReader m_reader;
-    private byte[] m_block = new byte[ 65536 ];
-    private int m_blockLength;
     private int m_blockPosition;
   }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using Xceed.Utils.Streams;
 
 namespace Xceed.Compression
 {
@@ -9,10 +8,10 @@ namespace Xceed.Compression
   /// deflate blocks (block type 00) of at most 65535 bytes, which every Deflate64 reader takes.
   /// Nothing is compressed.
   /// </summary>
-  internal class StoredDeflateStream : PassThroughStream
+  internal class StoredDeflateStream : BlockStream
   {
     public StoredDeflateStream( Stream inner )
-      : base( inner )
+      : base( inner, 65535 )
     {
     }
 
@@ -21,37 +20,8 @@ namespace Xceed.Compression
       get { return false; }
     }
 
-    public override bool CanSeek
-    {
-      get { return false; }
-    }
-
-    public override void Write( byte[] buffer, int offset, int count )
-    {
-      while( count > 0 )
-      {
-        // A full block is written once more data comes, since only the last one is final.
-        if( m_blockLength == m_block.Length )
-          this.WriteBlock( false );
-
-        int length = Math.Min( count, m_block.Length - m_blockLength );
-        Array.Copy( buffer, offset, m_block, m_blockLength, length );
-        m_blockLength += length;
-        offset += length;
-        count -= length;
-      }
-    }
-
-    protected override void Dispose( bool disposing )
-    {
-      if( disposing && !this.IsClosed )
-        this.WriteBlock( true );
-
-      base.Dispose( disposing );
-    }
-
     // The block header bits (final, type 00) padded to a byte, then LEN and NLEN.
-    private void WriteBlock( bool final )
+    protected override void WriteBlock( bool final )
     {
       byte[] header = new byte[ 5 ];
       header[ 0 ] = ( byte )( final ? 1 : 0 );
@@ -64,8 +34,5 @@ namespace Xceed.Compression
       this.InnerStream.Write( m_block, 0, m_blockLength );
       m_blockLength = 0;
     }
-
-    private byte[] m_block = new byte[ 65535 ];
-    private int m_blockLength;
   }
 }
