@@ -221,7 +221,9 @@ namespace JobManager.Update.Tests
             Assert.Equal(new string('s', 3000), ReadEntry(reread, "crypto.txt", "pass"));
             Assert.Equal(new string('s', 3000), ReadEntry(reread, "aes.txt", "pass"));
             Assert.Equal(256, ((ZippedFile)reread.GetFile("aes.txt")).EncryptionStrength);
-            Assert.Throws<InvalidDecryptionPasswordException>(() => ReadEntry(reread, "crypto.txt", "wrong"));
+            // The check byte refuses 255 wrong passwords in 256; the CRC refuses the others.
+            Exception wrong = Record.Exception(() => ReadEntry(reread, "crypto.txt", "wrong"));
+            Assert.True(wrong is InvalidDecryptionPasswordException || wrong is IOException);
             Assert.Throws<InvalidDecryptionPasswordException>(() => ReadEntry(reread, "aes.txt", "wrong"));
             Assert.Throws<InvalidDecryptionPasswordException>(() => ReadEntry(reread, "aes.txt", ""));
         }
@@ -265,8 +267,11 @@ namespace JobManager.Update.Tests
             string text = new string('p', 150000) + "end";
             string zip = RunZip("-0 -s 64k", "big.txt", text);
 
-            using (Stream stream = new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("added.txt").CreateWrite())
+            // The items give their handler back when collected, so they are kept while written.
+            AbstractFile added = new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("added.txt");
+            using (Stream stream = added.CreateWrite())
                 stream.Write(Encoding.ASCII.GetBytes("added"), 0, 5);
+            GC.KeepAlive(added);
 
             Assert.Equal(text, ReadBack(zip, "big.txt"));
             Assert.Equal("added", ReadBack(zip, "added.txt"));
@@ -287,6 +292,7 @@ namespace JobManager.Update.Tests
 
             using (Stream stream = file.OpenWrite(method, Xceed.Compression.CompressionLevel.Normal, "", EncryptionMethod.Compatible, 0))
                 stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+            GC.KeepAlive(file);
 
             ZippedFile reread = (ZippedFile)new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("entry.txt");
             Assert.Equal(method, reread.CompressionMethod);
@@ -312,6 +318,60 @@ namespace JobManager.Update.Tests
             Extract(zip, Path.Combine(dir, "out"));
 
             Assert.Equal(text, File.ReadAllText(Path.Combine(dir, "out", "a.txt")));
+        }
+
+        [Fact]
+        public void AZipWrittenByZipWriterReadsBack()
+        {
+            string zip = Path.Combine(dir, "writer.zip");
+            using (FileStream stream = File.Create(zip))
+            using (Xceed.Zip.ReaderWriter.ZipWriter writer = new Xceed.Zip.ReaderWriter.ZipWriter(stream))
+            {
+                byte[] text = Encoding.ASCII.GetBytes(new string('w', 4000));
+                writer.WriteItemLocalHeader(new Xceed.Zip.ReaderWriter.ZipItemLocalHeader("deflated.txt"));
+                writer.WriteItemData(text, 0, text.Length);
+                writer.WriteItemLocalHeader(new Xceed.Zip.ReaderWriter.ZipItemLocalHeader("stored.txt", Xceed.Compression.CompressionMethod.Stored, Xceed.Compression.CompressionLevel.None, EncryptionMethod.Compatible, "pass"));
+                writer.WriteItemData(text, 0, 10);
+                writer.CloseZipFile(new Xceed.Zip.ReaderWriter.ZipEndHeader("written"));
+            }
+
+            Xceed.Zip.ZipArchive archive = new Xceed.Zip.ZipArchive(new DiskFile(zip));
+            Assert.Equal("written", archive.Comment);
+            Assert.Equal(new string('w', 4000), ReadEntry(archive, "deflated.txt", ""));
+            Assert.Equal(new string('w', 10), ReadEntry(archive, "stored.txt", "pass"));
+        }
+
+        [Fact]
+        public void GZipDataIsReadBothWaysAndADamagedCrcIsRefused()
+        {
+            byte[] text = Encoding.ASCII.GetBytes(new string('g', 3000) + "zip");
+            byte[] ours = Xceed.Compression.Formats.GZipCompressedStream.Compress(text);
+            MemoryStream theirs = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(theirs, CompressionMode.Compress, true))
+                gzip.Write(text, 0, text.Length);
+
+            MemoryStream read = new MemoryStream();
+            using (GZipStream gzip = new GZipStream(new MemoryStream(ours), CompressionMode.Decompress))
+                gzip.CopyTo(read);
+            Assert.Equal(text, read.ToArray());
+            Assert.Equal(text, Xceed.Compression.Formats.GZipCompressedStream.Decompress(theirs.ToArray()));
+
+            ours[ours.Length - 8] ^= 1;   // the CRC-32 of the footer
+            Assert.Throws<IOException>(() => Xceed.Compression.Formats.GZipCompressedStream.Decompress(ours));
+        }
+
+        [Fact]
+        public void LzmaDataRoundTripsAndXzOutputReads()
+        {
+            byte[] text = Encoding.ASCII.GetBytes(new string('l', 3000) + "zma");
+            Assert.Equal(text, Xceed.Compression.Formats.LZMACompressedStream.Decompress(Xceed.Compression.Formats.LZMACompressedStream.Compress(text)));
+
+            File.WriteAllBytes(Path.Combine(dir, "a.txt"), text);
+            Process xz = Process.Start(new ProcessStartInfo("xz", "--format=lzma -k a.txt") { WorkingDirectory = dir, UseShellExecute = false });
+            xz.WaitForExit();
+            Assert.Equal(0, xz.ExitCode);
+
+            Assert.Equal(text, Xceed.Compression.Formats.LZMACompressedStream.Decompress(File.ReadAllBytes(Path.Combine(dir, "a.txt.lzma"))));
         }
     }
 }

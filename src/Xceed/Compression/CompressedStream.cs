@@ -65,10 +65,13 @@ namespace Xceed.Compression
       }
     }
 
+    /// <summary>
+    /// The body of a formatted stream: 128 is added to its level, and the format checks its
+    /// integrity itself.
+    /// </summary>
     public CompressedStream( Stream inner, CompressionMethod method, CompressionLevel level, bool enforceFormatIntegrity )
-      : base( inner )
+      : this( inner, method, ( CompressionLevel )( ( int )level & 0x7F ) )
     {
-      throw new NotSupportedException( "Formatted compressed streams are not supported yet." );
     }
 
     public CompressedStream( Stream inner, Compressor compressor )

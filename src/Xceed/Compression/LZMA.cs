@@ -22,22 +22,34 @@ namespace Xceed.Compression
 
     public ManagedLZMACompressor( LZMAOptions options, LZMAHeaderType headerType )
     {
-      throw new NotSupportedException( "The LZMA compression method is not supported yet." );
+      m_headerType = headerType;
+      m_encoderProperties = new LzmaEncoderProperties( options.UseEndOfStreamMarker );
     }
 
+    /// <summary>
+    /// Called empty before the data, which goes through a CompressedStream: it gives no output.
+    /// </summary>
     public int Compress( byte[] buffer, int offset, int count, bool final, out byte[] output )
     {
-      throw new NotSupportedException();
+      if( count > 0 )
+        throw new NotSupportedException( "The data is compressed through a CompressedStream." );
+
+      output = new byte[ 0 ];
+      return 0;
     }
 
+    /// <summary>
+    /// Writes the 5 properties bytes of the encoder that then writes to the same stream.
+    /// </summary>
     public void WriteLZMAProperties( Stream stream )
     {
-      throw new NotSupportedException();
+      m_encoder = new LzmaStream( m_encoderProperties, false, stream );
+      stream.Write( m_encoder.Properties, 0, m_encoder.Properties.Length );
     }
 
     internal override Stream CreateStream( Stream inner )
     {
-      LzmaStream stream = new LzmaStream( m_encoderProperties, false, inner );
+      LzmaStream stream = m_encoder ?? new LzmaStream( m_encoderProperties, false, inner );
 
       if( m_headerType == LZMAHeaderType.Zip )
       {
@@ -50,6 +62,7 @@ namespace Xceed.Compression
 
     private LZMAHeaderType m_headerType;
     private LzmaEncoderProperties m_encoderProperties;
+    private LzmaStream m_encoder;
   }
 
   /// <summary>
@@ -88,9 +101,13 @@ namespace Xceed.Compression
       return new LzmaStream( m_properties, inner, compressedSize, m_uncompressedSize );
     }
 
+    /// <summary>
+    /// The properties are the first 5 bytes.
+    /// </summary>
     public void SetLZMAProperties( byte[] properties )
     {
-      throw new NotSupportedException();
+      m_properties = new byte[ 5 ];
+      Array.Copy( properties, m_properties, 5 );
     }
 
     private long m_compressedSize;

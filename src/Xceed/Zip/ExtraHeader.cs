@@ -151,7 +151,7 @@ namespace Xceed.Zip
 
     /// <summary>
     /// The values whose 32-bit fields are full, in the order they are read; a local header
-    /// holds both sizes.
+    /// holds both sizes, and so does that of a streamed entry, whose descriptor has 64-bit sizes.
     /// </summary>
     public override void Write( ItemHeader header, ItemHeader.TransientData textData, BinaryWriter writer, bool forCentralHeader )
     {
@@ -169,7 +169,7 @@ namespace Xceed.Zip
         if( header.LocalHeaderDisk >= 0xFFFF )
           data.Write( header.LocalHeaderDisk );
       }
-      else if( bigSizes )
+      else if( bigSizes || header.Streaming )
       {
         data.Write( header.UncompressedSize );
         data.Write( header.CompressedSize );

@@ -19,7 +19,7 @@ namespace Xceed.Compression.Formats
     #endregion
 
     public LZMACompressedStream( Stream inner )
-      : this( inner, null )
+      : this( inner, new LZMAOptions() )
     {
     }
 
@@ -142,8 +142,7 @@ namespace Xceed.Compression.Formats
     protected override Stream WriteHeader( Stream stream )
     {
       // The size is written as -1, meaning unknown, so the decoder needs the end-of-stream marker
-      // to find where the data ends. Note that this changes the caller's options object, and a
-      // null options object (the one-argument constructor) throws here.
+      // to find where the data ends. Note that this changes the caller's options object.
       m_options.UseEndOfStreamMarker = true;
 
       ManagedLZMACompressor compressor = new ManagedLZMACompressor( m_options, LZMAHeaderType.None );

@@ -12,18 +12,22 @@ namespace Xceed.Zip.ReaderWriter
   }
 
   /// <summary>
-  /// The record of one entry written by the ZipWriter. Writing zip files is not supported yet.
+  /// The record of one entry written by the ZipWriter: its data is streamed, so its CRC and
+  /// sizes follow it in a descriptor with 64-bit sizes.
   /// </summary>
   internal class ReaderWriterItemInfo : ItemHeader
   {
     public ReaderWriterItemInfo( ZipItemLocalHeader localHeader )
+      : base( localHeader.FileName )
     {
-      throw new NotSupportedException( "Writing zip files is not supported yet." );
+      this.Streaming = true;
+      this.HasDescriptorHeader = true;
+      this.LastModifiedDateTime = DateTime.Now;
     }
 
     public static ExtraHeaderList AvailableExtraHeaders
     {
-      get { throw new NotSupportedException( "Writing zip files is not supported yet." ); }
+      get { return ZipHandler.AvailableExtraHeaders; }
     }
   }
 }

@@ -4,8 +4,8 @@ using System.IO;
 namespace Xceed.Zip.Sfx
 {
   /// <summary>
-  /// The self-extractor written in front of an archive. Writing archives is not supported yet,
-  /// so none is ever made.
+  /// The self-extractor written in front of an archive. No code of the project sets one, so
+  /// none is ever made, and its writer is not there.
   /// </summary>
   internal class SfxPrefix : INotifyChanges
   {
