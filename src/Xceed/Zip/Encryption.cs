@@ -110,21 +110,23 @@ namespace Xceed.Zip
 
     private void UpdateKeys( byte plain )
     {
-      m_key0 = ZipCryptoStream.Crc32( m_key0, plain );
+      m_key0 = this.Crc32( m_key0, plain );
       m_key1 = unchecked( ( m_key1 + ( m_key0 & 0xFF ) ) * 134775813 + 1 );
-      m_key2 = ZipCryptoStream.Crc32( m_key2, ( byte )( m_key1 >> 24 ) );
+      m_key2 = this.Crc32( m_key2, ( byte )( m_key1 >> 24 ) );
     }
 
     // One step of the CRC-32 register, without its pre- and post-conditioning.
-    private static uint Crc32( uint crc, byte value )
+    private uint Crc32( uint crc, byte value )
     {
-      return ~Crc32Stream.CalculateCrc32( new byte[] { value }, 0, 1, ~crc );
+      m_oneByte[ 0 ] = value;
+      return ~Crc32Stream.CalculateCrc32( m_oneByte, 0, 1, ~crc );
     }
 
     #endregion
 
     #region Private fields
 
+    private byte[] m_oneByte = new byte[ 1 ];
     private uint m_key0 = 0x12345678;
     private uint m_key1 = 0x23456789;
     private uint m_key2 = 0x34567890;

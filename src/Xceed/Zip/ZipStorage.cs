@@ -116,7 +116,7 @@ namespace Xceed.Zip
     /// </summary>
     public override void Update( FileSystemEventsSession session )
     {
-      bool centralDirectoryOnly = ( this.ZipHandler.Dirty == Dirtiness.Dirty ) && this.StorageFile.Exists;
+      bool centralDirectoryOnly = ( this.ZipHandler.Dirty == Dirtiness.Dirty ) && this.StorageFile.Exists && !this.ZipHandler.CanSplit;
       foreach( StorageItem item in this.Items )
         centralDirectoryOnly &= ( item.State == StorageItemState.UpToDate );
       foreach( Storage slave in this.Slaves )
