@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Xceed.Utils.Streams;
 
 namespace Xceed.FileSystem
 {
@@ -122,14 +123,14 @@ namespace Xceed.FileSystem
 
       m_exists = true;
 
-      Xceed.Utils.Streams.NotifyStream stream = new Xceed.Utils.Streams.NotifyStream( content, content );
-      stream.ClosingStream += new Xceed.Utils.Streams.NotifyStreamClosingEventHandler( this.ContentClosing );
+      NotifyStream stream = new NotifyStream( content, content );
+      stream.ClosingStream += new NotifyStreamClosingEventHandler( this.ContentClosing );
       return stream;
     }
 
     #endregion
 
-    private void ContentClosing( object sender, Xceed.Utils.Streams.NotifyStreamArgs args )
+    private void ContentClosing( object sender, NotifyStreamArgs args )
     {
       m_data = ( ( MemoryStream )args.UserData ).ToArray();
       m_lastWriteDateTime = DateTime.Now;
