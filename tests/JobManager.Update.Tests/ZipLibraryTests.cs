@@ -157,12 +157,20 @@ namespace JobManager.Update.Tests
             File.WriteAllText(Path.Combine(source, "a.txt"), "first file");
             File.WriteAllText(Path.Combine(source, "sub", "Ärger.txt"), new string('b', 5000));
             File.SetLastWriteTime(Path.Combine(source, "sub", "Ärger.txt"), stamp);
+            File.WriteAllText(Path.Combine(source, "empty.txt"), "");
+            File.WriteAllText(Path.Combine(source, "Größe.txt"), "size");
             string zip = Path.Combine(dir, "new.zip");
 
             new DiskFolder(source).CopyFilesTo(new Xceed.Zip.ZipArchive(new DiskFile(zip)), true, true);
 
+            Process unzip = Process.Start(new ProcessStartInfo("unzip", "-t " + zip) { UseShellExecute = false, RedirectStandardOutput = true });
+            unzip.StandardOutput.ReadToEnd();
+            unzip.WaitForExit();
+            Assert.Equal(0, unzip.ExitCode);
             Assert.Equal("first file", ReadBack(zip, "a.txt"));
             Assert.Equal(new string('b', 5000), ReadBack(zip, "sub/Ärger.txt"));
+            Assert.Equal("", ReadBack(zip, "empty.txt"));
+            Assert.Equal("size", ReadBack(zip, "Größe.txt"));
             using (System.IO.Compression.ZipArchive archive = OpenWithDotNet(zip))
             {
                 Assert.Equal(stamp, archive.GetEntry("sub/Ärger.txt").LastWriteTime.DateTime);
@@ -292,11 +300,15 @@ namespace JobManager.Update.Tests
 
             using (Stream stream = file.OpenWrite(method, Xceed.Compression.CompressionLevel.Normal, "", EncryptionMethod.Compatible, 0))
                 stream.Write(Encoding.ASCII.GetBytes(text), 0, text.Length);
+            ZippedFile empty = (ZippedFile)file.ParentFolder.GetFile("empty.txt");
+            empty.Create();
+            empty.OpenWrite(method, Xceed.Compression.CompressionLevel.Normal, "", EncryptionMethod.Compatible, 0).Close();
             GC.KeepAlive(file);
 
             ZippedFile reread = (ZippedFile)new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("entry.txt");
             Assert.Equal(method, reread.CompressionMethod);
             Assert.Equal(text, ReadEntry(reread.ParentFolder, "entry.txt", ""));
+            Assert.Equal("", ReadEntry(reread.ParentFolder, "empty.txt", ""));
         }
 
         [Theory]
@@ -355,6 +367,8 @@ namespace JobManager.Update.Tests
                 gzip.CopyTo(read);
             Assert.Equal(text, read.ToArray());
             Assert.Equal(text, Xceed.Compression.Formats.GZipCompressedStream.Decompress(theirs.ToArray()));
+            using (GZipStream gzip = new GZipStream(new MemoryStream(Xceed.Compression.Formats.GZipCompressedStream.Compress(new byte[0])), CompressionMode.Decompress))
+                Assert.Equal(-1, gzip.ReadByte());
 
             ours[ours.Length - 8] ^= 1;   // the CRC-32 of the footer
             Assert.Throws<IOException>(() => Xceed.Compression.Formats.GZipCompressedStream.Decompress(ours));

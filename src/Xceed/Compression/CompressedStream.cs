@@ -134,6 +134,7 @@ namespace Xceed.Compression
     public override void Write( byte[] buffer, int offset, int count )
     {
       m_engine.Write( buffer, offset, count );
+      m_written |= ( count > 0 );
     }
 
     public override void Flush()
@@ -155,6 +156,10 @@ namespace Xceed.Compression
     {
       if( disposing && m_engine != this.InnerStream )
         m_engine.Dispose();
+
+      // A deflate stream holds at least its final block, which DeflateStream writes only after data.
+      if( disposing && !this.IsClosed && m_writing && !m_written && m_engine is DeflateStream )
+        this.InnerStream.Write( new byte[] { 3, 0 }, 0, 2 );
 
       base.Dispose( disposing );
     }
@@ -220,6 +225,7 @@ namespace Xceed.Compression
 
     private Stream m_engine;
     private bool m_writing;
+    private bool m_written;
 
     #endregion
   }

@@ -98,6 +98,10 @@ namespace Xceed.Compression
           compressedSize -= 4 + m_properties.Length;
       }
 
+      // An empty item has nothing to decode, whether or not an end marker follows.
+      if( m_uncompressedSize == 0 )
+        return Stream.Null;
+
       return new LzmaStream( m_properties, inner, compressedSize, m_uncompressedSize );
     }
 

@@ -144,8 +144,15 @@ namespace Xceed.Zip
       get { return true; }
     }
 
+    /// <summary>
+    /// The handler holds the disk being written before the first entry is, so that the entry keeps
+    /// a descriptor only where its local header can't be written again.
+    /// </summary>
     protected override Stream OnOpenWriteStreamOpened( FileSystemEventsSession session, StorageItem item, Stream stream, object context )
     {
+      if( !this.Slave && ( this.ZipHandler.CurrentDiskNumber == UInt32.MaxValue ) )
+        this.ZipHandler.OpenWrite( session, this.StorageFile, false );
+
       return new ZipStream( stream );
     }
 
