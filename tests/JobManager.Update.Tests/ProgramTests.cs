@@ -4,6 +4,7 @@ using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Linq;
@@ -202,6 +203,17 @@ namespace JobManager.Update.Tests
             Assert.False(File.Exists(zip));
             Assert.True(File.Exists(Path.Combine(programDir, "Archiv.ZipSave", "01-App.zip")));
             Assert.DoesNotContain("ERR", form.outputTextBox.Text);
+
+            // A file stands where the folder of 02-Docs.zip belongs, so its copy can't make it.
+            File.WriteAllText(Path.Combine(root, "02-Docs"), "file");
+            ZipFile_cls docs = new ZipFile_cls(Path.Combine(programDir, "02-Docs.zip"));
+            docs.extractFolder_DP = Path.Combine(Path.GetDirectoryName(zipFile.extractFolder_DP), "02-Docs");
+            Directory.CreateDirectory(docs.extractFolder_DP);
+            File.WriteAllText(Path.Combine(docs.extractFolder_DP, "a.txt"), "a");
+            Shared_cls.GetSharedObj().errorOnUpdate = false;
+            docs.CopyFiles();
+            Assert.True(Shared_cls.GetSharedObj().errorOnUpdate);
+            Assert.Contains("Result.....: ERR Msg: ", form.outputTextBox.Text);
         }
 
         [Fact]
@@ -238,6 +250,11 @@ namespace JobManager.Update.Tests
             Assert.Equal(megabytes + " / " + megabytes + " mb", form.ProgressBar.Text);
             Assert.Equal(100, form.ProgressBar.Value);
             Assert.True(form.DownloadButton.Enabled);
+
+            // A server that sends no length reports -1 bytes to receive.
+            form.UpdateProgressbar(null, (DownloadProgressChangedEventArgs)Activator.CreateInstance(typeof(DownloadProgressChangedEventArgs),
+                BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { 0, null, 22000000L, -1L }, null));
+            Assert.Equal(0, form.ProgressBar.Value);
         }
 
         private static void CollectionAssertEqual(byte[] expected, byte[] actual)

@@ -56,6 +56,7 @@ namespace JobManager.Update.Tests
             Assert.Null(serializer.ReturnValues.Ex);
             Assert.Equal("Jobs", read.Name);
             Assert.Equal(3, read.Count);
+            Assert.Contains("<Name>Größe</Name>", serializer.toStringConvert(new Settings_cls { Name = "Größe" }));
         }
 
         [Fact]

@@ -212,8 +212,9 @@ namespace JobManager.Update
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("Error", 11, ".", ": ") + "Msg " + ex.Message);
             }
         }
     }

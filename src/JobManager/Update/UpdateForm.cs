@@ -992,8 +992,8 @@ namespace JobManager.Update
 			// Byte counts are turned into double so the division below is not integer division.
 			double recieve = double.Parse(e.BytesReceived.ToString());
 			double total = double.Parse(e.TotalBytesToReceive.ToString());
-			//real percentage
-			double percentage = recieve / total * 100;
+			//real percentage; 0 while the server gives no length (-1)
+			double percentage = total > 0 ? recieve / total * 100 : 0;
 			double recieveMB = recieve / 1024 / 1024;
 			double totalMB = total / 1024 / 1024;
 

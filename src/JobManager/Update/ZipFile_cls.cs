@@ -106,7 +106,7 @@ namespace JobManager.Update {
                 Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler("");
                 Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("Extract", 11, ".", ": ")   + "Content [" + DateTime.Now.ToString("dd.MM.yyy HH:mm:ss") + "]");
                 Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("From", 11, ".", ": ") + zipFile_DPNE);
-                this.extractFolder_DP = System.IO.Path.Combine(VALSALOR.Tools.JF_ToolsFile.ParsePath_DPN(System.IO.Path.GetTempFileName()), folderName);
+                this.extractFolder_DP = System.IO.Path.Combine(VALSALOR.Tools.JF_ToolsFile.ParsePath_DPN(System.IO.Path.Combine(System.IO.Path.GetTempPath(), System.IO.Path.GetRandomFileName())), folderName);
                 Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("To", 11, ".", ": ") + extractFolder_DP);
                 if(System.IO.Directory.Exists(extractFolder_DP)) {
                     System.IO.Directory.Delete(extractFolder_DP, true);
@@ -184,7 +184,12 @@ namespace JobManager.Update {
                         Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxBackgroundColorHandler((System.Drawing.Color)(Shared_cls.GetSharedObj().outputTextBoxDefaultBackColor ?? default(System.Drawing.Color)));
                     }
                 }
-            } catch(Exception) {
+            } catch(Exception Ex) {
+                Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxBackgroundColorHandler(System.Drawing.Color.Red);
+                Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("Result", 11, ".", ": ") + "ERR Msg: " + Ex.Message);
+                Shared_cls.GetSharedObj().errorOnUpdate = true;
+                System.Threading.Thread.Sleep(500);
+                Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxBackgroundColorHandler((System.Drawing.Color)(Shared_cls.GetSharedObj().outputTextBoxDefaultBackColor ?? default(System.Drawing.Color)));
             }
         }
 

@@ -125,9 +125,8 @@ public class JF_ObjectSerialization_cls
 
     public t ReadFromXML_DPNE<t>(string XMLFile_DPNE, Nullable<TimeSpan> timeout = null)
 	{
-	    // The read default is the system ANSI code page. The write overloads default to code page
-	    // 1252.
-	    return ReadFromXML_DPNE<t>(XMLFile_DPNE, Encoding.Default, timeout);
+	    // The read default is code page 1252, as for the write overloads.
+	    return ReadFromXML_DPNE<t>(XMLFile_DPNE, Encoding.GetEncoding(1252), timeout);
     }
     public t ReadFromXML_DPNE<t>(string XMLFile_DPNE, Encoding encoding, Nullable<TimeSpan> timeout = null)
     {
@@ -205,6 +204,7 @@ public class JF_ObjectSerialization_cls
 					myStreamWriter.Close();
 				}
 			}
+			this.ReturnValues.ResetResultValuesToOk();
 		} catch (Exception excep) {
 			this.ReturnValues.Ex = excep;
 			        this.ReturnValues.ExMsg = "writing XML_File:" + XMLFile_DPNE;
@@ -220,7 +220,9 @@ public class JF_ObjectSerialization_cls
 	{
         XmlSerializer mySerializer = new XmlSerializer(ObjectToSerialize.GetType());
         MemoryStream myFileStream = new MemoryStream();
-        mySerializer.Serialize(myFileStream, ObjectToSerialize);
+        StreamWriter myStreamWriter = new StreamWriter(myFileStream, encoding);
+        mySerializer.Serialize(myStreamWriter, ObjectToSerialize);
+        myStreamWriter.Flush();
        StreamReader myStreamReader = new StreamReader(myFileStream, encoding);
        // Serialize leaves the position at the end, so the stream is rewound before reading it
        // back.
@@ -502,11 +504,10 @@ public class JF_Replace_cls
 	public string ReplcaseExecute(string String_p)
 	{
 		foreach (ReplaceRule_cls replaceRule in this.ReplaceRules) {
-			// A rule is skipped when the text already starts with its replacement text, compared
-			// without case. A rule whose ReplToStr is empty therefore never applies, because every
-			// string starts with "". Rules run in list order, and each one works on the output of
-			// the one before.
-			if (replaceRule.Active & !String_p.ToUpper().StartsWith(replaceRule.ReplToStr.ToUpper())) {
+			// A rule is skipped when its ReplFromStr is empty, or when the text already starts with
+			// its non-empty replacement text, compared without case. Rules run in list order, and
+			// each one works on the output of the one before.
+			if (replaceRule.Active & replaceRule.ReplFromStr != "" & (replaceRule.ReplToStr == "" | !String_p.ToUpper().StartsWith(replaceRule.ReplToStr.ToUpper()))) {
 				String_p = String_p.Replace(replaceRule.ReplFromStr, replaceRule.ReplToStr);
 			}
 		}

@@ -29,8 +29,7 @@ namespace Infragistics.Win.UltraWinProgressBar
 		}
 
 		/// <summary>
-		/// A value outside 0 to Maximum is clamped, since a download without a known length
-		/// reports a negative percentage.
+		/// A value outside 0 to Maximum is clamped.
 		/// </summary>
 		public int Value
 		{
