@@ -178,6 +178,94 @@ namespace JobManager.Update.Tests
             }
         }
 
+        // Descends every folder but the one named "skip".
+        private class SkipFolder : Filter
+        {
+            public SkipFolder() : base(FilterScope.Recurse) { }
+
+            public override bool IsItemMatching(FileSystemItem item)
+            {
+                return item.Name != "skip";
+            }
+        }
+
+        [Fact]
+        public void AFolderMovedIntoAZipLeavesTheSubfoldersItsFiltersSkip()
+        {
+            string source = Path.Combine(dir, "in");
+            Directory.CreateDirectory(Path.Combine(source, "keep"));
+            Directory.CreateDirectory(Path.Combine(source, "skip"));
+            File.WriteAllText(Path.Combine(source, "keep", "a.txt"), "moved");
+            File.WriteAllText(Path.Combine(source, "skip", "b.txt"), "stays");
+            string zip = Path.Combine(dir, "moved.zip");
+
+            new DiskFolder(source).MoveFilesTo(new Xceed.Zip.ZipArchive(new DiskFile(zip)), true, true, new SkipFolder());
+
+            Assert.Equal("moved", ReadBack(zip, "keep/a.txt"));
+            Assert.False(File.Exists(Path.Combine(source, "keep", "a.txt")));
+            Assert.Equal("stays", File.ReadAllText(Path.Combine(source, "skip", "b.txt")));
+            Assert.False(new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("skip/b.txt").Exists);
+        }
+
+        [Fact]
+        public void DeflateLevelsReadAsTheyAreWritten()
+        {
+            string zip = RunZip("", "a.txt", new string('a', 1000));
+            Xceed.Zip.ZipArchive archive = new Xceed.Zip.ZipArchive(new DiskFile(zip));
+            Assert.Equal(Xceed.Compression.CompressionLevel.Normal, ((ZippedFile)archive.GetFile("a.txt")).CompressionLevel);
+
+            ZippedFile high = (ZippedFile)archive.GetFile("high.txt");
+            high.Create();
+            using (Stream stream = high.OpenWrite(Xceed.Compression.CompressionMethod.Deflated, Xceed.Compression.CompressionLevel.Highest, "", EncryptionMethod.Compatible, 0))
+                stream.Write(new byte[1000], 0, 1000);
+
+            Assert.Equal(Xceed.Compression.CompressionLevel.Highest, ((ZippedFile)new Xceed.Zip.ZipArchive(new DiskFile(zip)).GetFile("high.txt")).CompressionLevel);
+            GC.KeepAlive(high);
+        }
+
+        [Fact]
+        public void AnEntryWithALargeExtraFieldExtracts()
+        {
+            // A 40000-byte extra field of an unknown kind is put in the entry's central header.
+            byte[] bytes = File.ReadAllBytes(MakeZip("a.txt", "text"));
+            int central = BitConverter.ToInt32(bytes, bytes.Length - 6);
+            int nameEnd = central + 46 + BitConverter.ToUInt16(bytes, central + 28);
+            byte[] extra = new byte[4 + 40000];
+            BitConverter.GetBytes((ushort)0xCAFE).CopyTo(extra, 0);
+            BitConverter.GetBytes((ushort)40000).CopyTo(extra, 2);
+            BitConverter.GetBytes((ushort)(BitConverter.ToUInt16(bytes, central + 30) + extra.Length)).CopyTo(bytes, central + 30);
+            BitConverter.GetBytes(BitConverter.ToInt32(bytes, bytes.Length - 10) + extra.Length).CopyTo(bytes, bytes.Length - 10);
+            string zip = Path.Combine(dir, "extra.zip");
+            using (FileStream stream = File.Create(zip))
+            {
+                stream.Write(bytes, 0, nameEnd);
+                stream.Write(extra, 0, extra.Length);
+                stream.Write(bytes, nameEnd, bytes.Length - nameEnd);
+            }
+
+            Extract(zip, Path.Combine(dir, "out"));
+
+            Assert.Equal("text", File.ReadAllText(Path.Combine(dir, "out", "a.txt")));
+        }
+
+        // CommitFile writes a zip in a zip through a temporary file, and is the same as its file.
+        [Fact]
+        public void ACommitFileOnAZipInAZipWritesThroughItsHost()
+        {
+            string outer = Path.Combine(dir, "outer.zip");
+            using (System.IO.Compression.ZipArchive outerArchive = System.IO.Compression.ZipFile.Open(outer, ZipArchiveMode.Create))
+                outerArchive.CreateEntryFromFile(MakeZip("a.txt", "old"), "in.zip");
+            AbstractFile entry = new Xceed.Zip.ZipArchive(new DiskFile(outer)).GetFile("in.zip");
+            Xceed.Utils.Storage.CommitFile commit = new Xceed.Utils.Storage.CommitFile(entry);
+
+            Assert.True(commit.IsSameAs(entry));
+            using (Stream stream = commit.OpenWrite(true))
+                stream.Write(Encoding.ASCII.GetBytes("new"), 0, 3);
+            GC.KeepAlive(entry);
+
+            Assert.Equal("new", ReadBack(outer, "in.zip"));
+        }
+
         [Fact]
         public void AnUpdateAddsReplacesDeletesRenamesAndSetsComments()
         {

@@ -747,16 +747,19 @@ namespace Xceed.FileSystem
 					{
 						if (recursive == true)
 						{
-							// Unlike the forward branch, the reverse branch descends every
-							// subfolder without the Recurse filter check.
-							if (destination != null)
+							// As in the forward branch, a subfolder is descended only when it
+							// matches the filters under the Recurse scope.
+							if (Filter.IsItemMatchingAll(item, FilterScope.Recurse, filters) == true)
 							{
-								String folderName = item.Name;
-								AbstractFolder childFolder = destinationFolder.GetFolder(folderName);
-								item.BuildList(session, childFolder, forward, recursive, includeFolders, filters);
+								if (destination != null)
+								{
+									String folderName = item.Name;
+									AbstractFolder childFolder = destinationFolder.GetFolder(folderName);
+									item.BuildList(session, childFolder, forward, recursive, includeFolders, filters);
+								}
+								else
+									item.BuildList(session, null, forward, recursive, includeFolders, filters);
 							}
-							else
-								item.BuildList(session, null, forward, recursive, includeFolders, filters);
 						}
 						else if ((includeFolders == true) && (Filter.IsItemMatchingAll(item, filters) == true))
 						{

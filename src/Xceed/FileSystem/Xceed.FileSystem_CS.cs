@@ -818,6 +818,10 @@ namespace Xceed.FileSystem
               {
                 undo = session.OnException( ex );
               }
+              else
+              {
+                undo = false;
+              }
             }
           } while( undo );
         }

@@ -887,16 +887,16 @@ namespace Xceed.Zip
           switch( generalBitFlags & ZipGeneralBitFlags.MaxCompLevel )
           {
             case ZipGeneralBitFlags.LowestCompLevel:
-              compLevel = CompressionLevel.Highest;
+              compLevel = CompressionLevel.Lowest;
               break;
             case ZipGeneralBitFlags.LowCompLevel:
               compLevel = CompressionLevel.Lowest;
               break;
             case ZipGeneralBitFlags.NormalCompLevel:
-              compLevel = CompressionLevel.Lowest;
+              compLevel = CompressionLevel.Normal;
               break;
             default:
-              compLevel = CompressionLevel.Normal;
+              compLevel = CompressionLevel.Highest;
               break;
           }
           break;
@@ -917,15 +917,15 @@ namespace Xceed.Zip
         generalBitFlags &= ~ZipGeneralBitFlags.MaxCompLevel;
 
         if( compressionLevel >= CompressionLevel.Highest )
-          generalBitFlags = ZipGeneralBitFlags.MaxCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.HighCompLevel;
         else if( ( compressionLevel < CompressionLevel.Highest )
           && ( compressionLevel >= CompressionLevel.Normal ) )
-          generalBitFlags = ZipGeneralBitFlags.NormalCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.NormalCompLevel;
         else if( ( compressionLevel < CompressionLevel.Normal )
           && ( compressionLevel > CompressionLevel.Lowest ) )
-          generalBitFlags = ZipGeneralBitFlags.LowCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.LowCompLevel;
         else
-          generalBitFlags = ZipGeneralBitFlags.LowestCompLevel;
+          generalBitFlags |= ZipGeneralBitFlags.LowestCompLevel;
       }
       return generalBitFlags;
     }
@@ -943,8 +943,7 @@ namespace Xceed.Zip
         throw new ArgumentNullException( "reader" );
 
       // 42 is the fixed part of a central header after the 4-byte signature:
-      // 2+2+2+2+2+2+4+4+4+2+2+2+2+2+4+4. The comment length is read but not added to the returned
-      // size.
+      // 2+2+2+2+2+2+4+4+4+2+2+2+2+2+4+4; the name, extra field and comment follow it.
       long size = 42;
 
       // Version made by
@@ -986,7 +985,7 @@ namespace Xceed.Zip
       ushort extraFieldLength = reader.ReadUInt16();
       // File comment length
       ushort commentLength = reader.ReadUInt16();
-      size += ( nameLength + extraFieldLength );
+      size += ( nameLength + extraFieldLength + commentLength );
 
       // Disk number start
       m_diskNumberStart = reader.ReadUInt16();
@@ -1438,7 +1437,7 @@ namespace Xceed.Zip
 
       // Write general bit flag. which should already be set, except the
       // compression level. Do this just before writing the header.
-      this.GeneralBitFlags |= ToZipGeneralBitFlags( this.GeneralBitFlags,
+      this.GeneralBitFlags = ToZipGeneralBitFlags( this.GeneralBitFlags,
         this.CompressionLevel, this.CompressionMethod );
 
       // Figure out what versions need to be set.
@@ -1652,7 +1651,7 @@ namespace Xceed.Zip
           short tag = BitConverter.ToInt16( extraField, position );
           position += 2;
 
-          short size = BitConverter.ToInt16( extraField, position );
+          ushort size = BitConverter.ToUInt16( extraField, position );
           position += 2;
 
           // Make sure it can hold the full extra header.

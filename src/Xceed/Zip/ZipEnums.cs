@@ -88,8 +88,8 @@ namespace Xceed.Zip
   }
 
   /// <summary>
-  /// The general purpose bits of an entry. Bits 1 and 2 hold the deflate level, so their mask is
-  /// also the highest level.
+  /// The general purpose bits of an entry. Bits 1 and 2 hold the deflate level: 0 normal, 2
+  /// maximum, 4 fast, 6 super fast; MaxCompLevel is their mask.
   /// </summary>
   [Flags]
   internal enum ZipGeneralBitFlags : ushort
@@ -97,6 +97,7 @@ namespace Xceed.Zip
     Encrypted = 0x0001,
     LZMAEOSMarker = 0x0002,
     NormalCompLevel = 0x0000,
+    HighCompLevel = 0x0002,
     MaxCompLevel = 0x0006,
     LowCompLevel = 0x0004,
     LowestCompLevel = 0x0006,

@@ -50,6 +50,9 @@ namespace Xceed.Zip
 
         public void ReleaseStream( FileSystemEventsSession session, Stream stream )
         {
+            if( ( stream != null ) && m_busyStreams.Remove( stream ) )
+                m_cachedStreams.Push( stream );
+
             this.Release( session );
         }
 
@@ -327,15 +330,22 @@ namespace Xceed.Zip
                 }
 
                 // The handler goes into the table before Refresh runs, so other lookups of the
-                // same key inside the lock find it; if Refresh throws, the entry stays in the
-                // table.
+                // same key inside the lock find it; if Refresh throws, the entry is removed.
                 ZipHandler newHandler = new ZipHandler( session, zipFile, splitNameFormat );
 
                 // Insert it in the main table only first
                 ZipHandler.mg_zipHandlerTable.Add( key, newHandler );
 
                 // Refresh the storage
-                newHandler.Refresh( session );
+                try
+                {
+                    newHandler.Refresh( session );
+                }
+                catch
+                {
+                    ZipHandler.mg_zipHandlerTable.Remove( key );
+                    throw;
+                }
 
                 return newHandler;
             }

@@ -819,10 +819,10 @@ namespace Xceed.Zip
 			if( endHeader == null )
 				throw new ArgumentNullException( "endHeader" );
 
+			uint diskFirst = m_zipHandler.CurrentDiskNumber;
+
 			int sizeInBytes;
 			long offset = m_header.WriteCentralHeader( stream, out sizeInBytes );
-
-			uint diskFirst = m_zipHandler.CurrentDiskNumber;
 
 			if( endHeader.CentralHeadersTotal == 0 )
 			{

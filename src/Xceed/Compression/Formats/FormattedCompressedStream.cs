@@ -311,13 +311,13 @@ namespace Xceed.Compression.Formats
         //If disposing equals true, dispose all managed and unmanaged resources
         if( disposing == true )
         {
-          // The body stream is closed first so that it flushes its last compressed bytes before
-          // the footer follows them.
-          if( m_innerStream != null )
-            m_innerStream.Close();
-
           try
           {
+            // The body stream is closed first so that it flushes its last compressed bytes before
+            // the footer follows them.
+            if( m_innerStream != null )
+              m_innerStream.Close();
+
             // The footer is written only when this instance was used for writing; a stream that
             // was never written gets no header and no footer.
             if( m_firstWrite == false )

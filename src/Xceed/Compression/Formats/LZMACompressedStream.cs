@@ -126,9 +126,10 @@ namespace Xceed.Compression.Formats
 
       decompressor.SetLZMAProperties( buffer );
 
-      // A short read here is not checked. The size is then decoded from whatever bytes are
-      // present, and the rest keep their zero initial value.
       read = this.Read( stream, buffer, 5, 8 );
+
+      if( read < 8 )
+        throw new IOException( "There is not enough data in the stream to read a proper LZMA header." );
 
       // Compressed data written by WriteHeader stores -1 here, which means the size is unknown.
       decompressor.UncompressedSize = BitConverter.ToInt64( buffer, 5 );

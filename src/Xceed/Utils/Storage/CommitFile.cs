@@ -32,7 +32,7 @@ namespace Xceed.Utils.Storage
     private string        m_originalName = string.Empty;
 
 
-    public CommitFile( AbstractFile matchingFile ) : this( matchingFile, null )
+    public CommitFile( AbstractFile matchingFile ) : this( matchingFile, StorageHandler.DefaultTempFolder )
     {
     }
 
@@ -254,7 +254,7 @@ namespace Xceed.Utils.Storage
 
     public override bool IsSameAs( FileSystemItem target )
     {
-      MethodInfo isSameAs = target.GetType().GetMethod( "IsSameAs", BindingFlags.NonPublic );
+      MethodInfo isSameAs = target.GetType().GetMethod( "IsSameAs", BindingFlags.Instance | BindingFlags.Public );
 
       if( isSameAs == null )
         return false;
@@ -264,7 +264,7 @@ namespace Xceed.Utils.Storage
 
     protected override bool IsPathRooted( string path )
     {
-      MethodInfo isPathRooted = m_matchingFile.GetType().GetMethod( "IsPathRooted", BindingFlags.NonPublic );
+      MethodInfo isPathRooted = m_matchingFile.GetType().GetMethod( "IsPathRooted", BindingFlags.Instance | BindingFlags.NonPublic );
 
       if( isPathRooted == null )
         return false;
@@ -425,9 +425,9 @@ namespace Xceed.Utils.Storage
                     // Rename the temporary copy to the proper name since the original has been deleted.
                     m_matchingFile.Name = m_writingFile.Name;
                   }
-                  catch
+                  catch( Exception exIO )
                   {
-                    // Ignore any exception
+                    throw new FileSystemIOException( "The original file could not be replaced by the temporary file.", m_writingFile, exIO );
                   }
                 }
                 else

@@ -409,6 +409,7 @@ namespace Xceed.Utils.Storage
           itemOffset = this.UpdateEmptyItems( emptyItems, stream, itemOffset );
 
           item.Location.Clear();
+          item.Location.DiskNumber = diskNumber;
           item.Location.Offset = itemOffset;
           item.Location.HeaderSize = item.WriteHeader( stream );
 
@@ -656,6 +657,7 @@ namespace Xceed.Utils.Storage
         Storage slave = m_slaveStorages.Dequeue();
         slave.CleanUpSlaveStorages();
         slave.CloseCachedStreams( false );
+        slave.CloseCachedReadStreams();
         slave.m_storageFile.Delete();
       }
     }

@@ -243,19 +243,21 @@ namespace Xceed.Utils.Storage
     /// </summary>
     public virtual void ReleaseReference( FileSystemEventsSession session )
     {
+      bool rebuild = false;
+
       lock( m_lock )
       {
         if( --m_references == 0 )
         {
           m_mainStorage.FinalRelease();
           if( m_modified )
-            m_rebuilding = true;
+            rebuild = m_rebuilding = true;
         }
       }
 
-      // m_rebuilding is read outside the lock; during the rebuild AddReference throws through
-      // CheckRebuilding.
-      if( m_rebuilding )
+      // Only the release that started the rebuild runs it; during the rebuild AddReference throws
+      // through CheckRebuilding.
+      if( rebuild )
       {
         bool forceRefresh = false;
 

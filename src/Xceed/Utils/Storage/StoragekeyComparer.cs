@@ -102,11 +102,11 @@ namespace Xceed.Utils.Storage
           }
         }
       }
-      catch
+      catch( System.OverflowException )
       {
-        // Any error, including the overlap and null-key errors above, is reported as equal, not
-        // thrown.
-        result = 0;
+        // The overlap and null-key errors above are thrown as they are; a block end that
+        // overflows is an overlap too.
+        throw new FileSystemInternalException( "Overlapping storage keys." );
       }
 
       return result;

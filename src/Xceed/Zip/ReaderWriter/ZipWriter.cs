@@ -396,10 +396,10 @@ namespace Xceed.Zip.ReaderWriter
           case EncryptionMethod.Compatible:
             ushort time = 0;
             ushort date = 0;
-            // Only the DOS date is handed to the ZipCrypto stream.
-            Xceed.Utils.Dates.Dates.ToDosDateTime( itemInfo.LastModifiedDateTime, out time, out date );
+            // Only the DOS time is handed to the ZipCrypto stream.
+            Xceed.Utils.Dates.Dates.ToDosDateTime( itemInfo.LastModifiedDateTime, out date, out time );
 
-            zipWriterStream = new ZipCryptoStream( zipWriterStream, m_decryptionPassword, (uint)date, true, true );
+            zipWriterStream = new ZipCryptoStream( zipWriterStream, m_decryptionPassword, (uint)time, true, true );
             break;
 
           case EncryptionMethod.WinZipAes:
