@@ -887,8 +887,6 @@ namespace Xceed.Zip
           switch( generalBitFlags & ZipGeneralBitFlags.MaxCompLevel )
           {
             case ZipGeneralBitFlags.LowestCompLevel:
-              compLevel = CompressionLevel.Lowest;
-              break;
             case ZipGeneralBitFlags.LowCompLevel:
               compLevel = CompressionLevel.Lowest;
               break;
