@@ -1,20 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-
-
-
-
-
-using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 
 namespace JobManager.Update
@@ -713,7 +705,6 @@ namespace JobManager.Update
 			}
 		}
 
-		#region 
 		public UpdateForm()
 		{
 			// The property setters below attach the control events while InitializeComponent
@@ -721,13 +712,10 @@ namespace JobManager.Update
 			this.FormClosing += UpdateForm_FormClosing;
 			this.Shown += UpdateForm_Shown;
 
-			#region This call is required by the designer.
+			// This call is required by the designer.
 			InitializeComponent();
-			#endregion
 		}
-		#endregion
 
-		#region 
 		public void UpdateCheckedListBox(UpdateType checkedListBox_p, object item_p, bool checked_p, bool clearList_p)
 		{
 			if (InvokeOnFormThread(new Main.UpdateCheckedListBox(UpdateCheckedListBox), checkedListBox_p, item_p, checked_p, clearList_p)) {
@@ -752,17 +740,11 @@ namespace JobManager.Update
 					}
 					this.httpCheckedListBox.Refresh();
 				}
-			} catch (Exception ex) {
-				// Errors are dropped. The ProjectData calls set and then clear the Visual Basic
-				// Err state.
-				ProjectData.SetProjectError(ex);
-				Exception exc = ex;
-				ProjectData.ClearProjectError();
+			} catch (Exception) {
+				// Errors are dropped.
 			}
 		}
-		#endregion
 
-		#region 
 		public void SetRadioButton(UpdateType radioButtonType)
 		{
 			if (radioButtonType == UpdateType.local) {
@@ -771,7 +753,6 @@ namespace JobManager.Update
 				this.httpRadioButton.Checked = true;
 			}
 		}
-		#endregion
 
 		/// <summary>
 		/// Runs once the form is shown, so every control already exists when
@@ -794,15 +775,12 @@ namespace JobManager.Update
 			mainObj.ChooseInitialUpdateType();
 		}
 
-		#region 
 		private void outputTextBox_TextChanged(object sender, EventArgs e)
 		{
 			outputTextBox_scrollToEnd();
 			this.outputTextBox.Refresh();
 		}
-		#endregion
 
-		#region 
 		private void outputTextBox_scrollToEnd()
 		{
             // Putting the caret at the end of the text and scrolling to it keeps the newest line
@@ -810,9 +788,7 @@ namespace JobManager.Update
             this.outputTextBox.SelectionStart = this.outputTextBox.Text.Length;
             this.outputTextBox.ScrollToCaret();
 		}
-		#endregion
 
-		#region 
 		private void UpdateButton_Click(object sender, System.EventArgs e)
 		{
 			// Update acts only in local mode, and Download only in web mode.
@@ -821,9 +797,7 @@ namespace JobManager.Update
 				UpdateFilesThread(this.localCheckedListBox);
 			}
 		}
-		#endregion
 
-        #region 
 		private void DownloadButton_Click(object sender, EventArgs e)
 		{
 			if (this.httpRadioButton.Checked)
@@ -831,9 +805,7 @@ namespace JobManager.Update
 				DownloadFilesThread(this.httpCheckedListBox);
 			}
 		}
-		#endregion
 
-		#region 
 		private void UpdateFilesThread(CheckedListBox checkedListBox)
 		{
 			// A stored default colour is restored before each run, so a red error colour from the
@@ -873,9 +845,7 @@ namespace JobManager.Update
             Shared_cls.GetSharedObj().updateThread = new Thread(() => Shared_cls.GetSharedObj().threadMainObj.PerformUpdate(zipFile_list));
             Shared_cls.GetSharedObj().updateThread.Start();
 		}
-		#endregion
 
-		#region 
 		private void DownloadFilesThread(CheckedListBox checkedListBox)
 		{
             if (Shared_cls.GetSharedObj().outputTextBoxDefaultBackColor == null) {
@@ -905,9 +875,7 @@ namespace JobManager.Update
             Shared_cls.GetSharedObj().mainDownloadThread = new Thread(() => Shared_cls.GetSharedObj().threadMainObj.DownloadZipFiles(zipFile_list));
             Shared_cls.GetSharedObj().mainDownloadThread.Start();
 		}
-		#endregion
 
-		#region 
 		/// <summary>
 		/// The update and download threads report through the methods below. A control may only
 		/// be changed on the form's own thread, so a call from another thread is run there and
@@ -921,9 +889,7 @@ namespace JobManager.Update
 			this.Invoke(method, args);
 			return true;
 		}
-		#endregion
 
-		#region 
 		public void SetTextToOutputTextbox(string str)
 		{
 			if (InvokeOnFormThread(new Main.UpdateOutputTextBox(SetTextToOutputTextbox), str)) {
@@ -935,9 +901,7 @@ namespace JobManager.Update
 			this.outputTextBox.Text += str;
 			SetTextToActLogFile(str);
 		}
-		#endregion
 
-		#region 
 		public void SetTextToActLogFile(string str)
 		{
 			// The directory is created first, because the file cannot be created in a missing
@@ -946,10 +910,7 @@ namespace JobManager.Update
                 //Create
 				try {
 					System.IO.Directory.CreateDirectory(VALSALOR.Tools.JF_ToolsFile.ParsePath_DP(Shared_cls.GetSharedObj().ActLog_DPNE));
-				} catch (Exception ex) {
-					ProjectData.SetProjectError(ex);
-                    Exception exc = ex;
-					ProjectData.ClearProjectError();
+				} catch (Exception) {
                 }
 			}
 			if (!System.IO.File.Exists(Shared_cls.GetSharedObj().ActLog_DPNE)) {
@@ -957,30 +918,20 @@ namespace JobManager.Update
                 try {
                     // Dispose closes the new file at once, so AppendAllText can open it.
                     System.IO.File.Create(Shared_cls.GetSharedObj().ActLog_DPNE).Dispose();
-				} catch (Exception ex) {
-                    ProjectData.SetProjectError(ex);
-                    Exception exc = ex;
-                    ProjectData.ClearProjectError();
+				} catch (Exception) {
                 }
 			}
             try {
                 System.IO.File.AppendAllText(Shared_cls.GetSharedObj().ActLog_DPNE, str);
-            } catch (Exception ex) {
-                ProjectData.SetProjectError(ex);
-                Exception exc = ex;
-                ProjectData.ClearProjectError();
+            } catch (Exception) {
             }
 		}
-		#endregion
 
-		#region 
 		//event from websites
 		public void DownloadSuccessfullyDone(object sender, AsyncCompletedEventArgs e)
 		{
 			Shared_cls.DownloadSuccessfullyDone();
 		}
-		#endregion
-		#region 
 		public void UpdateProgressbar(object sender, System.Net.DownloadProgressChangedEventArgs e)
 		{
 			if (InvokeOnFormThread(new DownloadThread_cls.DownloadProgressChanged(UpdateProgressbar), sender, e)) {
@@ -1001,9 +952,7 @@ namespace JobManager.Update
             // Truncation drops the fraction, so 99.9 shows as 99 until the transfer is complete.
             SetValueToProgressBar(int.Parse((Math.Truncate(percentage)).ToString()));
 		}
-		#endregion
 
-		#region 
 		public void SetValueToProgressBar(int value_p)
 		{
 			if (InvokeOnFormThread(new Main.UpdateProgressBarValue(SetValueToProgressBar), value_p)) {
@@ -1012,9 +961,7 @@ namespace JobManager.Update
             this.ProgressBar.Value = value_p;
             this.ProgressBar.Refresh();
 		}
-		#endregion
 
-		#region 
 		public void SetProgressBarText(string str_p)
 		{
 			if (InvokeOnFormThread(new Main.UpdateProgressBarText(SetProgressBarText), str_p)) {
@@ -1022,9 +969,7 @@ namespace JobManager.Update
 			}
             this.ProgressBar.Text = str_p;
 		}
-		#endregion
 
-		#region 
 		public void SetProgressLabelText(string str_p)
 		{
 			if (InvokeOnFormThread(new Main.UpdateProgressLabel(SetProgressLabelText), str_p)) {
@@ -1032,9 +977,7 @@ namespace JobManager.Update
 			}
             this.ProgressLabel.Text = str_p;
 		}
-		#endregion
 
-		#region 
 		public void SetOutputTextBoxBackColor(System.Drawing.Color color_p)
 		{
 			if (InvokeOnFormThread(new Main.UpdateOutputTextBoxBackgroundColor(SetOutputTextBoxBackColor), color_p)) {
@@ -1042,7 +985,6 @@ namespace JobManager.Update
 			}
             this.outputTextBox.BackColor = color_p;
 		}
-		#endregion
 
 		private void ProgressLabel_TextChanged(object sender, EventArgs e)
 		{
@@ -1069,7 +1011,6 @@ namespace JobManager.Update
 			SetButtonAfterDownload();
 		}
 
-		#region 
 		/// <summary>
 		/// Cancellation order: the update thread, the main download thread, the WebClient's pending
 		/// transfer, then the per-file download thread. Each step is logged before it runs.
@@ -1100,9 +1041,7 @@ namespace JobManager.Update
 				Shared_cls.GetSharedObj().downloadThread.Abort();
 			}
 		}
-		#endregion
 
-		#region 
 		//event handler
 		public void DownloadZipFromHttpToTempDir(ZipFile_cls zipFile_p)
 		{
@@ -1119,10 +1058,8 @@ namespace JobManager.Update
                 Shared_cls.GetSharedObj().downloadThread = new Thread(() => Shared_cls.GetSharedObj().threadDownloadObj.DownloadZipFile(zipFile_p));
                 Shared_cls.GetSharedObj().downloadThread.Start();
 			} catch (Exception ex) {
-				ProjectData.SetProjectError(ex);
-				Exception exc = ex;
 				SetOutputTextBoxBackColor(System.Drawing.Color.Red);
-				SetTextToOutputTextbox(VALSALOR.Tools.JF_ToolsString.StringFillToLengthR("Result", 11, ".", ": ") + "ERR Msg: " + exc.Message);
+				SetTextToOutputTextbox(VALSALOR.Tools.JF_ToolsString.StringFillToLengthR("Result", 11, ".", ": ") + "ERR Msg: " + ex.Message);
 				// Flags the run as failed for the code that reads errorOnUpdate.
 				Shared_cls.GetSharedObj().errorOnUpdate = true;
 				// The red colour stays visible for half a second before the default colour comes
@@ -1136,12 +1073,9 @@ namespace JobManager.Update
                 // Set releases any thread waiting on this handle, so a download that fails to
                 // start does not block the caller's wait.
                 Shared_cls._WaitHandle_DownloadSuccessfully.Set();
-				ProjectData.ClearProjectError();
 			}
 		}
-		#endregion
 
-		#region 
 		/// <summary>
 		/// Restores the buttons changed by SetButtonUpdateStart.
 		/// </summary>
@@ -1154,9 +1088,7 @@ namespace JobManager.Update
 			DisableCancelButton();
 			this.httpRadioButton.Enabled = true;
 		}
-		#endregion
 
-		#region 
 		/// <summary>
 		/// The web radio button is disabled during an update, so the user cannot switch modes
 		/// mid-run.
@@ -1167,9 +1099,7 @@ namespace JobManager.Update
 			EnableCancelButton();
 			this.httpRadioButton.Enabled = false;
 		}
-		#endregion
 
-		#region 
 		/// <summary>
 		/// Restores the buttons changed by SetButtonDownloadStart.
 		/// </summary>
@@ -1182,9 +1112,7 @@ namespace JobManager.Update
 			this.CancleDownloadButton.Enabled = false;
 			this.localRadioButton.Enabled = true;
 		}
-		#endregion
 
-		#region 
 		/// <summary>
 		/// The local radio button is disabled during a download, for the same reason.
 		/// </summary>
@@ -1194,35 +1122,26 @@ namespace JobManager.Update
 			this.CancleDownloadButton.Enabled = true;
 			this.localRadioButton.Enabled = false;
 		}
-		#endregion
 
-		#region 
 		public void EnableUpdateButton()
 		{
             this.UpdateButton.Enabled = true;
 		}
-		#endregion
 
-		#region 
 		public void DisableUpdateButton()
 		{
             this.UpdateButton.Enabled = false;
 		}
-		#endregion
 
-		#region 
 		public void EnableCancelButton()
 		{
             this.CancelButton1.Enabled = true;
 		}
-		#endregion
 
-		#region 
 		public void DisableCancelButton()
 		{
             this.CancelButton1.Enabled = false;
 		}
-		#endregion
 
 		/// <summary>
 		/// The two radio buttons sit in different layout panels, so WinForms does not group them.
@@ -1258,18 +1177,13 @@ namespace JobManager.Update
 			}
 		}
 
-		#region 
 		private void linkToWeb_LinkClicked(object sender, LinkLabelLinkClickedEventArgs e)
 		{
 			try {
 				Process.Start("http://downloads.example/V2-0001-LatestVersion/");
-			} catch (Exception ex) {
-				ProjectData.SetProjectError(ex);
-				Exception exc = ex;
-				ProjectData.ClearProjectError();
+			} catch (Exception) {
 			}
 		}
-		#endregion
 
 		private void ListFilesButton_Click(object sender, EventArgs e)
 		{
@@ -1290,10 +1204,7 @@ namespace JobManager.Update
                     Shared_cls.GetSharedObj().threadMainObj = mainObj;
                 }
                 mainObj.SetZipFilesToCheckBoxListThreadStart();
-            } catch (Exception ex) {
-				ProjectData.SetProjectError(ex);
-				Exception exc = ex;
-				ProjectData.ClearProjectError();
+            } catch (Exception) {
 			}
 		}
 
