@@ -48,13 +48,13 @@ namespace JobManager.Update
             {
                 ZipFiles_cls zipFiles = new ZipFiles_cls();
                 SetZipFilesToLocalCheckBoxList(zipFiles.GetZipFileListFromApplicationPath());
-                if (JobManager.Update.My.MyProject.Forms.UpdateForm.localCheckedListBox.Items.Count > 0)
+                if (My.MyProject.Forms.UpdateForm.localCheckedListBox.Items.Count > 0)
                 {
-                    JobManager.Update.My.MyProject.Forms.UpdateForm.SetRadioButton(UpdateType.local);
+                    My.MyProject.Forms.UpdateForm.SetRadioButton(UpdateType.local);
                 }
                 else
                 {
-                    JobManager.Update.My.MyProject.Forms.UpdateForm.SetRadioButton(UpdateType.web);
+                    My.MyProject.Forms.UpdateForm.SetRadioButton(UpdateType.web);
                 }
             }
             else
@@ -72,7 +72,7 @@ namespace JobManager.Update
                 Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(GetDateStrForOutput());
                 Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("Start", 11, ".", ": ") + "Download " + zipFile.zipFileName_NE);
 
-                if (zipFile.fromFtpServer)
+                if (zipFile.fromHttpServer)
                 {
                     zipFile.DownloadZipFile();
                 }
@@ -160,9 +160,9 @@ namespace JobManager.Update
                 UpdateCheckedListBoxHandler(UpdateType.web, null, true, true);
                 thread.Start();
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("Error", 11, ".", ": ") + "Msg " + ex3.Message);
+                Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("Error", 11, ".", ": ") + "Msg " + ex.Message);
             }           
         }
 

@@ -600,7 +600,7 @@ namespace JobManager.Update
 			get { return _httpRadioButton; }
 			[MethodImpl(MethodImplOptions.Synchronized)]
 			set {
-				EventHandler obj = this.httpRadioButton_CheckedChanged_1;
+				EventHandler obj = this.httpRadioButton_CheckedChanged;
 				if (_httpRadioButton != null) {
 					_httpRadioButton.CheckedChanged -= obj;
 				}
@@ -727,7 +727,7 @@ namespace JobManager.Update
 						this.localCheckedListBox.Items.Clear();
 					}
 					// A null item lets a caller clear a list without adding anything.
-					if (!(item_p == null)) {
+					if (item_p != null) {
 						this.localCheckedListBox.Items.Add(item_p, checked_p);
 					}
 					this.localCheckedListBox.Refresh();
@@ -735,7 +735,7 @@ namespace JobManager.Update
 					if (clearList_p) {
 						this.httpCheckedListBox.Items.Clear();
 					}
-					if (!(item_p == null)) {
+					if (item_p != null) {
 						this.httpCheckedListBox.Items.Add(item_p, checked_p);
 					}
 					this.httpCheckedListBox.Refresh();
@@ -1153,7 +1153,7 @@ namespace JobManager.Update
 				this.httpRadioButton.Checked = false;
 				this.UpdateButton.Enabled = true;
 				this.DownloadButton.Enabled = false;
-                ZipFiles_cls list_p = new ZipFiles_cls();
+                ZipFiles_cls zipFiles = new ZipFiles_cls();
                 if (Shared_cls.GetSharedObj().threadMainObj == null) {
                     Shared_cls.GetSharedObj().threadMainObj = new Main();
 				}
@@ -1168,7 +1168,7 @@ namespace JobManager.Update
                 // The zip list is rebuilt from the application path every time local mode is
                 // selected. The handlers above must be bound first, because this call reports
                 // through them.
-                Shared_cls.GetSharedObj().threadMainObj.SetZipFilesToLocalCheckBoxList(list_p.GetZipFileListFromApplicationPath());
+                Shared_cls.GetSharedObj().threadMainObj.SetZipFilesToLocalCheckBoxList(zipFiles.GetZipFileListFromApplicationPath());
             } else {
 				// Both CheckedChanged handlers fire when one button unchecks the other, so the
 				// button states end up set twice.
@@ -1208,7 +1208,7 @@ namespace JobManager.Update
 			}
 		}
 
-		private void httpRadioButton_CheckedChanged_1(object sender, EventArgs e)
+		private void httpRadioButton_CheckedChanged(object sender, EventArgs e)
 		{
 			if (this.httpRadioButton.Checked) {
 				this.localRadioButton.Checked = false;

@@ -29,10 +29,10 @@ namespace JobManager.Update {
             get { return _zipFileArchive_DP; }
             set { _zipFileArchive_DP = value; }
         }
-        private bool _fromFtpServer;
-        public bool fromFtpServer {
-            get { return _fromFtpServer; }
-            set { _fromFtpServer = value; }
+        private bool _fromHttpServer;
+        public bool fromHttpServer {
+            get { return _fromHttpServer; }
+            set { _fromHttpServer = value; }
         }
         private string _httpAdress;
         public string httpAdress {
@@ -52,14 +52,14 @@ namespace JobManager.Update {
         public ZipFile_cls(string zipFile_DPNE_p) {
             this.extractedSuccessfully = false;
             this.zipFileArchive_DP = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Archiv.ZipSave");
-            this.fromFtpServer = false;
+            this.fromHttpServer = false;
             this.version = "";
             this.extractFolder_DP = "";
 
             zipFileName_NE = VALSALOR.Tools.JF_ToolsFile.ParsePath_NE(zipFile_DPNE_p);
             folderName = VALSALOR.Tools.JF_ToolsFile.ParsePath_N(zipFile_DPNE_p);
             if(zipFile_DPNE_p.ToUpper().StartsWith("http".ToUpper())) {
-                fromFtpServer = true;
+                fromHttpServer = true;
                 httpAdress = zipFile_DPNE_p;
             } else {
                 zipFile_DPNE = zipFile_DPNE_p;
@@ -71,11 +71,11 @@ namespace JobManager.Update {
         }
 
         public void DownloadZipFile() {
-            string path_p = System.IO.Path.Combine(System.IO.Path.GetTempPath(), zipFileName_NE);
-            if(System.IO.File.Exists(path_p)) {
-                System.IO.File.Delete(path_p);
+            string tempZipFile_DPNE = System.IO.Path.Combine(System.IO.Path.GetTempPath(), zipFileName_NE);
+            if(System.IO.File.Exists(tempZipFile_DPNE)) {
+                System.IO.File.Delete(tempZipFile_DPNE);
             }
-            zipFile_DPNE = path_p;
+            zipFile_DPNE = tempZipFile_DPNE;
             Shared_cls.Reset_WaitHandle_DownloadSuccessfully();
             Http_cls http = new Http_cls();
             Shared_cls.GetSharedObj().threadMainObj.UpdateOutputTextBoxHandler(JF_ToolsString.StringFillToLengthR("From", 11, ".", ": ") + httpAdress);
