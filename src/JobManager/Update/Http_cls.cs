@@ -10,8 +10,8 @@ namespace JobManager.Update
 {
     public class Http_cls
     {
-        private static object _adress;
-        private static object _versionExtention;
+        private static string _adress;
+        private static string _versionExtention;
         
         static Http_cls()
         {
@@ -20,13 +20,13 @@ namespace JobManager.Update
             versionExtention = "-VerInfo.txt";
         }
 
-        public static object adress
+        public static string adress
         {
             get { return Http_cls._adress; }
             set { Http_cls._adress = value; }
         }
 
-        public static object versionExtention
+        public static string versionExtention
         {
             get { return Http_cls._versionExtention; }
             set { Http_cls._versionExtention = value; }
@@ -43,7 +43,7 @@ namespace JobManager.Update
                 using (WebClient seitenQuellcode = new WebClient())
                 {
                     seitenQuellcode.Proxy.Credentials = System.Net.CredentialCache.DefaultNetworkCredentials;
-                    strHtml = seitenQuellcode.DownloadString((string)adress);
+                    strHtml = seitenQuellcode.DownloadString(adress);
                 }
 
                 MatchCollection matchLink = Regex.Matches(strHtml, "href=\".*\"");
@@ -88,7 +88,7 @@ namespace JobManager.Update
                             versionNumber = line.Split(':')[1].Trim();
                         }
                     }
-                    ZipFile_cls zipFile = new ZipFile_cls(Path.Combine((string)adress, fileName));
+                    ZipFile_cls zipFile = new ZipFile_cls(Path.Combine(adress, fileName));
                     zipFile.version = versionNumber;
                     downloadList.Add(zipFile);
                 }

@@ -27,8 +27,7 @@ namespace JobManager.Update
 
         static Shared_cls()
         {
-            Shared_cls shared_obj = new Shared_cls();
-            Shared_cls.shared_obj = shared_obj;
+            shared_obj = new Shared_cls();
 
             _WaitHandle_DownloadSuccessfully = new ManualResetEvent(false);
         }

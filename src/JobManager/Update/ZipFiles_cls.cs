@@ -15,7 +15,6 @@ namespace JobManager.Update {
         }
 
         public ZipFiles_cls(List<ZipFile_cls> zipFileList_p) {
-            this.zipFileList = new List<ZipFile_cls>();
             zipFileList = zipFileList_p;
         }
 
@@ -40,8 +39,8 @@ namespace JobManager.Update {
         public List<ZipFile_cls> GetZipFileListFromApplicationPath() {
             List<ZipFile_cls> zipFileList = new List<ZipFile_cls>();
             string[] files = System.IO.Directory.GetFiles(System.AppDomain.CurrentDomain.BaseDirectory, "*.zip", System.IO.SearchOption.TopDirectoryOnly);
-            foreach(string fileDP_p in files) {
-                ZipFile_cls zipFile = new ZipFile_cls(fileDP_p);
+            foreach(string file_DPNE in files) {
+                ZipFile_cls zipFile = new ZipFile_cls(file_DPNE);
                 zipFileList.Add(zipFile);
             }
             // The zips named on the command line stay in the list while they exist.
