@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 
 namespace VALSALOR.Tools
 {
@@ -7,7 +6,7 @@ namespace VALSALOR.Tools
     /// Holds the null-substitution helpers used when reading values that may be null or
     /// database-null.
     /// </summary>
-    public sealed class JF_NullValues_NZ : object
+    public sealed class JF_NullValues_NZ
     {
         public class NullValues
         {
@@ -17,9 +16,7 @@ namespace VALSALOR.Tools
             /// </summary>
             public static object Nz(object ObjectToTest, object NullValue)
             {
-                // GetObjectValue hands back a boxed copy for a boxed value type, so the test never
-                // works on the caller's own box.
-                if (NullValues.IsNull(RuntimeHelpers.GetObjectValue(ObjectToTest)))
+                if (NullValues.IsNull(ObjectToTest))
                 {
                     return NullValue;
                 }
@@ -32,13 +29,13 @@ namespace VALSALOR.Tools
             /// </summary>
             public static t Nz<t>(object ObjectToTest, t NullValue)
             {
-                if (NullValues.IsNull(RuntimeHelpers.GetObjectValue(ObjectToTest)))
+                if (NullValues.IsNull(ObjectToTest))
                 {
                     return NullValue;
                 }
                 // Non-null values go through JF_Tools.CTypeTryDefault rather than a direct cast,
                 // with NullValue passed by reference.
-                return JF_Tools.CTypeTryDefault<t>(RuntimeHelpers.GetObjectValue(ObjectToTest), ref NullValue);
+                return JF_Tools.CTypeTryDefault<t>(ObjectToTest, ref NullValue);
             }
 
             /// <summary>
