@@ -132,7 +132,6 @@ public class JF_ObjectSerialization_cls
     {
 		// Nothing is thrown on failure. The caller gets default(t) and must check ReturnValues.Ex
 		// and ReturnValues.ExMsg.
-		t functionReturnValue = default(t);
 		t objTestObj = default(t);
 		XmlSerializer mySerializer = default(XmlSerializer);
 		FileStream myFileStream = default(FileStream);
@@ -160,7 +159,7 @@ public class JF_ObjectSerialization_cls
 			this.ReturnValues.ExMsg = "reading XML File:" + XMLFile_DPNE;
 		}
 
-		return functionReturnValue;
+		return default(t);
 	}
 
     // Resion: necause no xml Document will fail on  Invalid character!  For example: Chr(1).
@@ -292,9 +291,9 @@ public class JF_Stopwatchs_cls : IDisposable
 
 	public JF_Stopwatch_cls AddNewStopWatch(string name)
 	{
-		var jF_Stopwatch_cls = new JF_Stopwatch_cls(name);
-		this.StopWatch_Objs.Add(jF_Stopwatch_cls);
-		return jF_Stopwatch_cls;
+		var newStopWatch = new JF_Stopwatch_cls(name);
+		this.StopWatch_Objs.Add(newStopWatch);
+		return newStopWatch;
 	}
 
 	public void StartAll()
@@ -350,10 +349,10 @@ public class JF_Stopwatchs_cls : IDisposable
 			// Each share is taken of the summed ticks, not of wall-clock time. For example, 2 s
 			// out of 8 s prints 25.00 %. Overlapping watches can make the shares add up to more
 			// than 100 %.
-			ResultsStr = ("" + ResultsStr) + "\r\n" + this.stopWatch.TimeDuraAsProzentAnteil_str(TimeSumTics);
+			ResultsStr = ResultsStr + "\r\n" + this.stopWatch.TimeDuraAsProzentAnteil_str(TimeSumTics);
 		}
 
-		return ("" + ResultsStr) + "\r\n";
+		return ResultsStr + "\r\n";
 	}
 	
 	 #region "IDisposable Member"
@@ -467,7 +466,7 @@ public class JF_Stopwatch_cls
 	{
 		// A total of zero gives 0/0 in double arithmetic, which prints as NaN and does not throw.
 		return JF_ToolsString.StringPadRight(this.Name, JF_Stopwatch_cls.FirstColWith, '.', ": ", '~') +
-		       string.Format("[{0,9:F4}(sec)/TT:{1:F3}(sec)] [{2,7:P2}]", this.StopWatch_Obj_lp.Elapsed.TotalSeconds, new TimeSpan(TimeSum_Ticks_p).TotalSeconds, (double)this.StopWatch_Obj_lp.Elapsed.Ticks / (double)TimeSum_Ticks_p);
+		       string.Format("[{0,9:F4}(sec)/TT:{1:F3}(sec)] [{2,7:P2}]", this.StopWatch_Obj_lp.Elapsed.TotalSeconds, new TimeSpan(TimeSum_Ticks_p).TotalSeconds, (double)this.StopWatch_Obj_lp.Elapsed.Ticks / TimeSum_Ticks_p);
 	}
 }
 public class JF_Replace_cls
