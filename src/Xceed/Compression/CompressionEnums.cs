@@ -26,7 +26,7 @@ namespace Xceed.Compression
     BWT = 21
   }
 
-  public enum ChecksumType2
+  public enum ChecksumType
   {
     CRC32
   }

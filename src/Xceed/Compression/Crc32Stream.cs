@@ -12,13 +12,13 @@ namespace Xceed.Compression
   {
     #region Constructors
 
-    public Crc32Stream( Stream inner, ChecksumType2 type )
+    public Crc32Stream( Stream inner, ChecksumType type )
       : base( inner )
     {
       this.Transient = false;
     }
 
-    public Crc32Stream( Stream inner, ChecksumType2 type, int expectedChecksum )
+    public Crc32Stream( Stream inner, ChecksumType type, int expectedChecksum )
       : this( inner, type )
     {
       m_verify = true;

@@ -1082,7 +1082,7 @@ namespace Xceed.Zip
 
     public long WriteCentralHeader( Stream stream, out int size )
     {
-      IZipStream izs = cc.Find<IZipStream>( stream );
+      IZipStream izs = StreamExtensions.Find<IZipStream>( stream );
       if( izs == null )
         throw new ArgumentException( "stream must contain a IZipStream somewhere in the stack" );
 
@@ -1385,7 +1385,7 @@ namespace Xceed.Zip
 
     public long WriteLocalHeader( Stream stream, out int size )
     {
-      IZipStream izs = cc.Find<IZipStream>( stream );
+      IZipStream izs = StreamExtensions.Find<IZipStream>( stream );
       if( izs == null )
         throw new ArgumentException( "stream must contain a IZipStream somewhere in the stack" );
 
@@ -1583,7 +1583,7 @@ namespace Xceed.Zip
 
     public long WriteDescriptorHeader( Stream stream, out int size )
     {
-      IZipStream izs = cc.Find<IZipStream>( stream );
+      IZipStream izs = StreamExtensions.Find<IZipStream>( stream );
       if( izs == null )
         throw new ArgumentException( "stream must contain a IZipStream somewhere in the stack" );
 

@@ -17,17 +17,14 @@ namespace Xceed.Zip
   public enum TextEncoding
   {
     Default = 0,
-    CP437 = Default,
-    Unicode = 1,
-    UTF8 = Unicode
+    Unicode = 1
   }
 
   public enum UnicodeUsagePolicy
   {
     UseWhenAvailable,
     Always,
-    NonASCIIOnly,
-    WhenNonASCIIOnly = NonASCIIOnly
+    NonASCIIOnly
   }
 
   public enum EncryptionMethod

@@ -1256,13 +1256,13 @@ namespace Xceed.Zip
             if( splitNameFormat == SplitNameFormat.None )
                 return zipFile;
 
-            string part1 = Path.GetFileNameWithoutExtension( zipFile.Name );
-            string part2 = Path.GetExtension( zipFile.Name );
+            string splitName = Path.GetFileNameWithoutExtension( zipFile.Name );
+            string extension = Path.GetExtension( zipFile.Name );
 
             // A missing or one-character extension would break Substring(0, 2) below, so ".zip" is
             // used in its place.
-            if( ( part2 == null ) || ( part2.Length < 2 ) )
-                part2 = ".zip";
+            if( ( extension == null ) || ( extension.Length < 2 ) )
+                extension = ".zip";
 
             // Both numbers become one-based here. A lastDiskNumber of UInt32.MaxValue, meaning no
             // end header yet, wraps to 0, which turns off the last-disk check below.
@@ -1271,7 +1271,7 @@ namespace Xceed.Zip
 
             if( ( currentDiskNumber == 1 ) && ( splitNameFormat == SplitNameFormat.XceedZipActiveX ) )
             {
-                part1 += ".zip";
+                splitName += ".zip";
             }
             else
             {
@@ -1286,22 +1286,22 @@ namespace Xceed.Zip
                     // "data.zip.z07".
                     if( currentDiskNumber > 99 )
                     {
-                        part1 += part2 + "." + currentDiskNumber.ToString( "D2" );
+                        splitName += extension + "." + currentDiskNumber.ToString( "D2" );
                     }
                     else
                     {
-                        part1 += part2 + part2.Substring( 0, 2 ) + currentDiskNumber.ToString( "D2" );
+                        splitName += extension + extension.Substring( 0, 2 ) + currentDiskNumber.ToString( "D2" );
                     }
                 }
                 else
                 {
-                    part1 += part2.Substring( 0, 2 ) + currentDiskNumber.ToString( "D2" );
+                    splitName += extension.Substring( 0, 2 ) + currentDiskNumber.ToString( "D2" );
                 }
 
             }
 
             AbstractFolder folder = zipFile.ParentFolder;
-            return folder.GetFile( part1 );
+            return folder.GetFile( splitName );
         }
 
         private void AddHandlerReference()
@@ -1789,18 +1789,18 @@ namespace Xceed.Zip
 
         #region Unicode usage policy
 
-        public UnicodeUsagePolicy DefaultDefaultUnicodeUsagePolicy
+        public UnicodeUsagePolicy DefaultUnicodeUsagePolicy
         {
             get
             {
-                return m_defaultDefaultUnicodeUsagePolicy;
+                return m_defaultUnicodeUsagePolicy;
             }
             set
             {
-                m_defaultDefaultUnicodeUsagePolicy = value;
+                m_defaultUnicodeUsagePolicy = value;
             }
         }
-        private UnicodeUsagePolicy m_defaultDefaultUnicodeUsagePolicy = UnicodeUsagePolicy.UseWhenAvailable;
+        private UnicodeUsagePolicy m_defaultUnicodeUsagePolicy = UnicodeUsagePolicy.UseWhenAvailable;
         #endregion
 
         #region Zip statistics

@@ -220,7 +220,7 @@ namespace Xceed.Zip
 				{
 					// The outermost stream checks the decompressed bytes against the stored CRC.
 					// Decryption runs first, then decompression, then this check.
-					return new Crc32Stream( innerStream, ChecksumType2.CRC32, (int) this.Crc32 );
+					return new Crc32Stream( innerStream, ChecksumType.CRC32, (int) this.Crc32 );
 				}
 				else
 				{

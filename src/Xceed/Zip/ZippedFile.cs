@@ -1170,7 +1170,7 @@ namespace Xceed.Zip
 					// encryptionMethod.
 					stream = zipItemHandlerToken.ZipItemHandler.OpenWrite( session, share, compressionMethod, compressionLevel,
 						encryptionPassword, EncryptionMethod.Compatible, 0, m_zipHandler.DefaultTextEncoding,
-						m_zipHandler.DefaultDefaultUnicodeUsagePolicy );
+						m_zipHandler.DefaultUnicodeUsagePolicy );
 				}
 			}
 			catch( Exception ex )
@@ -1204,7 +1204,7 @@ namespace Xceed.Zip
 				{
 					stream = zipItemHandlerToken.ZipItemHandler.OpenWrite( session, share, compressionMethod, compressionLevel,
 						encryptionPassword, encryptionMethod, encryptionStrength, m_zipHandler.DefaultTextEncoding,
-						m_zipHandler.DefaultDefaultUnicodeUsagePolicy );
+						m_zipHandler.DefaultUnicodeUsagePolicy );
 				}
 			}
 			catch( Exception ex )

@@ -331,7 +331,7 @@ namespace Xceed.Zip
         {
           using( ZipItemHandlerToken token = m_zipHandler.GetItemToken( m_fullName ) )
           {
-            result = token.ZipItemHandler.LanguageEncoding ? TextEncoding.UTF8 : TextEncoding.CP437;
+            result = token.ZipItemHandler.LanguageEncoding ? TextEncoding.Unicode : TextEncoding.Default;
           }
         }
         catch( Exception originalException )
@@ -358,7 +358,7 @@ namespace Xceed.Zip
         {
           using( ZipItemHandlerToken token = m_zipHandler.GetItemToken( m_fullName ) )
           {
-            result = token.ZipItemHandler.UnicodeOnNonASCIIOnly ? UnicodeUsagePolicy.WhenNonASCIIOnly : UnicodeUsagePolicy.Always;
+            result = token.ZipItemHandler.UnicodeOnNonASCIIOnly ? UnicodeUsagePolicy.NonASCIIOnly : UnicodeUsagePolicy.Always;
           }
         }
         catch( Exception originalException )

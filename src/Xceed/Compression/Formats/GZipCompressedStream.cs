@@ -392,7 +392,7 @@ namespace Xceed.Compression.Formats
       {
         compressedStream.Transient = true;
         // The CRC32 is computed on the uncompressed bytes; ReadFooter compares it with the footer.
-        return new Crc32Stream( compressedStream, ChecksumType2.CRC32 );
+        return new Crc32Stream( compressedStream, ChecksumType.CRC32 );
       }
     }
 
@@ -522,7 +522,7 @@ namespace Xceed.Compression.Formats
       CompressedStream compressedStream = new CompressedStream( stream, CompressionMethod.Deflated, ( CompressionLevel )( 128 + ( int )m_level ), m_enforceFormatIntegrity );
       {
         compressedStream.Transient = true;
-        return new Crc32Stream( compressedStream, ChecksumType2.CRC32 );
+        return new Crc32Stream( compressedStream, ChecksumType.CRC32 );
       }
     }
 

@@ -50,7 +50,7 @@ namespace Xceed.Utils.Streams
   /// <summary>
   /// Finds a stream of a given kind in a chain of wrapping streams.
   /// </summary>
-  internal static class cc
+  internal static class StreamExtensions
   {
     public static T Find<T>( this Stream stream ) where T : class
     {

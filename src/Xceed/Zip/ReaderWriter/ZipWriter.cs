@@ -104,7 +104,7 @@ namespace Xceed.Zip.ReaderWriter
       m_compressionMethod = zipItemLocalHeader.CompressionMethod;
       m_compressionLevel = zipItemLocalHeader.CompressionLevel;
       m_encryptionMethod = zipItemLocalHeader.EncryptionMethod;
-      m_decryptionPassword = zipItemLocalHeader.EncryptionPassword;
+      m_encryptionPassword = zipItemLocalHeader.EncryptionPassword;
 
       // The header's values are already copied into the writer fields above when this throws, but
       // no item info is created.
@@ -121,7 +121,7 @@ namespace Xceed.Zip.ReaderWriter
 
       // Any non-empty password marks the item encrypted, whatever EncryptionMethod says; a null or
       // empty password leaves it plain.
-      if( !string.IsNullOrEmpty( m_decryptionPassword ) )
+      if( !string.IsNullOrEmpty( m_encryptionPassword ) )
       {
         m_currentItemInfo.Encrypted = true;
       }
@@ -340,7 +340,7 @@ namespace Xceed.Zip.ReaderWriter
 
         m_currentZipItemLocalHeader = null;
         m_currentItemInfo = null;
-        m_decryptionPassword = null;
+        m_encryptionPassword = null;
         m_itemInfoList = null;
       }
     }
@@ -388,7 +388,7 @@ namespace Xceed.Zip.ReaderWriter
     {
       // The pass-through wrapper sits between the chain and the inner stream.
       Stream zipWriterStream = new PassThroughStream( m_innerStream );
-      if( !string.IsNullOrEmpty( m_decryptionPassword ) )
+      if( !string.IsNullOrEmpty( m_encryptionPassword ) )
       {
         EncryptionMethod method = itemInfo.EncryptionMethod;
         switch( method )
@@ -399,11 +399,11 @@ namespace Xceed.Zip.ReaderWriter
             // Only the DOS time is handed to the ZipCrypto stream.
             Xceed.Utils.Dates.Dates.ToDosDateTime( itemInfo.LastModifiedDateTime, out date, out time );
 
-            zipWriterStream = new ZipCryptoStream( zipWriterStream, m_decryptionPassword, (uint)time, true, true );
+            zipWriterStream = new ZipCryptoStream( zipWriterStream, m_encryptionPassword, (uint)time, true, true );
             break;
 
           case EncryptionMethod.WinZipAes:
-            zipWriterStream = new AesEncryptionStream( zipWriterStream, m_decryptionPassword, itemInfo.EncryptionStrength, true );
+            zipWriterStream = new AesEncryptionStream( zipWriterStream, m_encryptionPassword, itemInfo.EncryptionStrength, true );
 
             break;
 
@@ -434,7 +434,7 @@ namespace Xceed.Zip.ReaderWriter
       }
       else
       {
-        m_checksumStream = new Crc32Stream( m_compressedStream, ChecksumType2.CRC32 );
+        m_checksumStream = new Crc32Stream( m_compressedStream, ChecksumType.CRC32 );
         m_zipWriterStream = m_checksumStream;
       }
     }
@@ -603,7 +603,7 @@ namespace Xceed.Zip.ReaderWriter
     private CompressionMethod m_compressionMethod = CompressionMethod.Deflated64;
     private CompressionLevel m_compressionLevel = CompressionLevel.Normal;
     private EncryptionMethod m_encryptionMethod = EncryptionMethod.Compatible;
-    private string m_decryptionPassword;
+    private string m_encryptionPassword;
 
     private List<ReaderWriterItemInfo> m_itemInfoList;
 
