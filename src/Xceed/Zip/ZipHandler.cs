@@ -1012,7 +1012,7 @@ namespace Xceed.Zip
 
                 // Write the spanning signature if the zip is spanned or if SplitSize is greater than 0.
                 if( AllowSpanning || ( SplitSize > 0 ) )
-                    writer.Write( 0x08074b50u );
+                    writer.Write( ItemHeader.DescriptorSignature );
 
                 // Fire the BuildingZipCompletion event
                 if( ezss != null )

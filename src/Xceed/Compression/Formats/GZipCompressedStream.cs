@@ -389,11 +389,9 @@ namespace Xceed.Compression.Formats
 
       // 128 is added to the level before it is passed to CompressedStream.
       CompressedStream compressedStream = new CompressedStream( stream, CompressionMethod.Deflated, ( CompressionLevel )( 128 + ( int )m_level ), m_enforceFormatIntegrity );
-      {
-        compressedStream.Transient = true;
-        // The CRC32 is computed on the uncompressed bytes; ReadFooter compares it with the footer.
-        return new Crc32Stream( compressedStream, ChecksumType.CRC32 );
-      }
+      compressedStream.Transient = true;
+      // The CRC32 is computed on the uncompressed bytes; ReadFooter compares it with the footer.
+      return new Crc32Stream( compressedStream, ChecksumType.CRC32 );
     }
 
 
@@ -520,10 +518,8 @@ namespace Xceed.Compression.Formats
       m_gzipHeader.Lock();
 
       CompressedStream compressedStream = new CompressedStream( stream, CompressionMethod.Deflated, ( CompressionLevel )( 128 + ( int )m_level ), m_enforceFormatIntegrity );
-      {
-        compressedStream.Transient = true;
-        return new Crc32Stream( compressedStream, ChecksumType.CRC32 );
-      }
+      compressedStream.Transient = true;
+      return new Crc32Stream( compressedStream, ChecksumType.CRC32 );
     }
 
     protected override void ReadFooter( Stream stream )

@@ -156,8 +156,7 @@ namespace Xceed.Zip.ReaderWriter
           break;
         default:
           {
-            string compressionMethodString = null;
-            compressionMethodString = Enum.GetName(typeof(CompressionMethod), m_compressionMethod);
+            string compressionMethodString = Enum.GetName(typeof(CompressionMethod), m_compressionMethod);
             throw new ZipWriterException("Compression method " + ( compressionMethodString ?? m_compressionMethod.ToString() ) + " is not supported by " + this.GetType());
           }
       }
@@ -409,8 +408,7 @@ namespace Xceed.Zip.ReaderWriter
 
           default:
             {
-              string encryptionMethodString = null;
-              encryptionMethodString = Enum.GetName( typeof( EncryptionMethod ), itemInfo.EncryptionMethod );
+              string encryptionMethodString = Enum.GetName( typeof( EncryptionMethod ), itemInfo.EncryptionMethod );
               throw new ZipWriterException( "Encryption method " + ( encryptionMethodString ?? itemInfo.EncryptionMethod.ToString() ) + " is not supported by " + this.GetType() );
             }
         }
@@ -495,7 +493,7 @@ namespace Xceed.Zip.ReaderWriter
         using( BinaryWriter writer = new BinaryWriter( memoryStream ) )
         {
           // Signature
-          writer.Write( 0x07064b50u );
+          writer.Write( ZipEndHeader.Zip64LocatorSignature );
           // Number of volume with end header
           writer.Write( (uint)0 );
           // Offset of the Zip64 End Header
@@ -520,16 +518,16 @@ namespace Xceed.Zip.ReaderWriter
         {
           zip64EndHeaderOffset = (ulong)m_innerStream.Position;
           // Signature
-          writer.Write( 0x06064b50u );
+          writer.Write( ZipEndHeader.Zip64Signature );
 
           // SizeOfFixedFields
           writer.Write( (ulong)44 ); // constant 
 
           // Made by version
-          writer.Write( (ushort)45 ); // This means that we're using Zip spec 4.5
+          writer.Write( (ushort)ZipVersionField.VerZip64 ); // This means that we're using Zip spec 4.5
 
           // Needed version
-          writer.Write( (ushort)45 ); // 4.5 supporting Zip64
+          writer.Write( (ushort)ZipVersionField.VerZip64 ); // 4.5 supporting Zip64
 
           // Disk number
           writer.Write( (uint)0 );
@@ -565,7 +563,7 @@ namespace Xceed.Zip.ReaderWriter
       {
         using( BinaryWriter writer = new BinaryWriter( memoryStream ) )
         {
-          writer.Write( 0x06054b50u );
+          writer.Write( ZipEndHeader.Signature );
           writer.Write( (ushort)0 );           //Number of fragments of current volume
           writer.Write( (ushort)0 );           //Number of volume containing start of central directory Zip 
           writer.Write( ItemHeader.SafeUInt16( m_itemInfoList.Count ) ); //Number of central directory header for volume
